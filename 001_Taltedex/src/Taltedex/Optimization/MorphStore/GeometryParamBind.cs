@@ -1,5 +1,6 @@
 namespace Taltedex.Optimization.MorphStore
 {
+    using System;
     using System.Reflection;
     using HarmonyLib;
 

@@ -1,0 +1,109 @@
+// Stand-in for Unity's Behaviour, MonoBehaviour, coroutines and yield instructions.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public class Behaviour : Component
+    {
+        private bool _enabled = true;
+        internal bool awoken, started, onEnabled;
+        public bool enabled
+        {
+            get { return _enabled; }
+            set { if (_enabled == value) return; _enabled = value; Engine.EnabledChanged(this); }
+        }
+        public bool isActiveAndEnabled { get { return !destroyed && _enabled && gameObject.activeInHierarchy; } }
+    }
+
+    public class MonoBehaviour : Behaviour
+    {
+        internal readonly List<Coroutine> coroutines = new List<Coroutine>();
+
+        public Coroutine StartCoroutine(IEnumerator routine)
+        {
+            var co = new Coroutine(this, routine);
+            coroutines.Add(co);
+            co.Step();              // Unity runs a coroutine up to its first yield at once
+            return co;
+        }
+        public void StopCoroutine(Coroutine routine) { if (routine != null) routine.done = true; }
+        public void StopCoroutine(IEnumerator routine) { foreach (var c in coroutines) if (c.Holds(routine)) c.done = true; }
+        public void StopAllCoroutines() { foreach (var c in coroutines) c.done = true; }
+        public static void print(object message) { Debug.Log(message); }
+    }
+
+    public class YieldInstruction { }
+    public sealed class WaitForEndOfFrame : YieldInstruction { }
+    public sealed class WaitForSeconds : YieldInstruction
+    {
+        internal readonly float seconds;
+        public WaitForSeconds(float seconds) { this.seconds = seconds; }
+    }
+    public class WaitForSecondsRealtime : CustomYieldInstruction
+    {
+        private readonly float _until;
+        public WaitForSecondsRealtime(float time) { _until = Time.realtimeSinceStartup + time; }
+        public override bool keepWaiting { get { return Time.realtimeSinceStartup < _until; } }
+    }
+    public abstract class CustomYieldInstruction : IEnumerator
+    {
+        public abstract bool keepWaiting { get; }
+        public object Current { get { return null; } }
+        public bool MoveNext() { return keepWaiting; }
+        public void Reset() { }
+    }
+    public sealed class WaitUntil : CustomYieldInstruction
+    {
+        private readonly Func<bool> _p;
+        public WaitUntil(Func<bool> predicate) { _p = predicate; }
+        public override bool keepWaiting { get { return !_p(); } }
+    }
+    public sealed class WaitWhile : CustomYieldInstruction
+    {
+        private readonly Func<bool> _p;
+        public WaitWhile(Func<bool> predicate) { _p = predicate; }
+        public override bool keepWaiting { get { return _p(); } }
+    }
+    public class AsyncOperation : YieldInstruction
+    {
+        public bool isDone { get { return true; } }
+        public float progress { get { return 1f; } }
+    }
+
+    public sealed class Coroutine : YieldInstruction
+    {
+        private readonly MonoBehaviour _owner;
+        private readonly Stack<IEnumerator> _stack = new Stack<IEnumerator>();
+        private float _waitUntil = -1f;
+        private Coroutine _waitFor;
+        internal bool done;
+
+        internal Coroutine(MonoBehaviour owner, IEnumerator routine) { _owner = owner; _stack.Push(routine); }
+        internal bool Holds(IEnumerator r) { return _stack.Contains(r); }
+
+        // One step: resumes the innermost routine unless it waits on time or on another coroutine.
+        internal void Step()
+        {
+            if (done) return;
+            if (_waitUntil >= 0f && Time.time < _waitUntil) return;
+            if (_waitFor != null && !_waitFor.done) return;
+            _waitUntil = -1f; _waitFor = null;
+            while (_stack.Count > 0)
+            {
+                var top = _stack.Peek();
+                bool more;
+                try { more = top.MoveNext(); }
+                catch (Exception e) { Debug.LogException(e); done = true; return; }
+                if (!more) { _stack.Pop(); continue; }
+                object y = top.Current;
+                if (y is WaitForSeconds w) { _waitUntil = Time.time + w.seconds; return; }
+                if (y is Coroutine c) { _waitFor = c; return; }
+                if (y is IEnumerator nested) { _stack.Push(nested); continue; }
+                return;             // null, WaitForEndOfFrame, AsyncOperation: the next frame
+            }
+            done = true;
+        }
+    }
+}
