@@ -1,0 +1,100 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using BepInEx;
+using BepInEx.Bootstrap;
+using BepInEx.Logging;
+using MVR.FileManagement;
+using UnityEngine;
+
+namespace VamHost
+{
+    /// <summary>BepInEx's chainloader and VaM's boot on a VaM folder, then the commands.</summary>
+    public static class Host
+    {
+        private static readonly ManualLogSource BepLog = BepInEx.Logging.Logger.CreateLogSource("BepInEx");
+        private static float _lastFrame;
+
+        public static void Boot(string vamFolder)
+        {
+            Engine.Init(vamFolder);
+            BepInEx.Logging.Logger.Listeners.Add(new ConsoleLogListener());
+            BepInEx.Logging.Logger.Listeners.Add(new DiskLogListener(Path.Combine(Paths.BepInExRootPath, "LogOutput.log")));
+            var unityLog = BepInEx.Logging.Logger.CreateLogSource("Unity Log");
+            Application.logMessageReceived += (condition, stack, type) =>
+                unityLog.Log(type == LogType.Log ? LogLevel.Info : type == LogType.Warning ? LogLevel.Warning : LogLevel.Error, condition);
+
+            // BepInEx: one manager object; each [BepInPlugin] class of the DLLs beside the host, by GUID.
+            BepLog.LogMessage("Chainloader started");
+            var manager = new GameObject("BepInEx_Manager");
+            var plugins = new List<KeyValuePair<BepInPlugin, Type>>();
+            string dir = AppContext.BaseDirectory;
+            foreach (var dll in Directory.GetFiles(dir, "*.dll"))
+            {
+                Type[] types;
+                try { types = Assembly.LoadFrom(dll).GetTypes(); }
+                catch (Exception) { continue; }
+                foreach (var t in types)
+                {
+                    var meta = (BepInPlugin)Attribute.GetCustomAttribute(t, typeof(BepInPlugin));
+                    if (meta != null && typeof(BaseUnityPlugin).IsAssignableFrom(t)) plugins.Add(new KeyValuePair<BepInPlugin, Type>(meta, t));
+                }
+            }
+            BepLog.LogInfo(plugins.Count + " plugins to load");
+            foreach (var p in plugins.OrderBy(p => p.Key.GUID, StringComparer.Ordinal))
+            {
+                var info = new PluginInfo { Metadata = p.Key, Location = p.Value.Assembly.Location };
+                Chainloader.PluginInfos[p.Key.GUID] = info;
+                BepLog.LogInfo("Loading [" + p.Key.Name + " " + p.Key.Version + "]");
+                try { info.Instance = (BaseUnityPlugin)manager.AddComponent(p.Value); }
+                catch (Exception e) { BepLog.LogError("Error loading [" + p.Key.Name + "]: " + e); }
+            }
+            BepLog.LogMessage("Chainloader startup complete");
+
+            // VaM: the file manager's first scan, then the scene's managers start.
+            FileManager.Refresh();
+            var vam = new GameObject("SceneManager");
+            vam.AddComponent<ImageLoaderThreaded>();
+            vam.AddComponent<SuperController>();
+            Frames(2);
+        }
+
+        /// <summary>Runs one command; false once the host quits.</summary>
+        public static bool Run(string line)
+        {
+            if (line.Length == 0 || line.StartsWith("#")) return true;
+            int sp = line.IndexOf(' ');
+            string cmd = sp < 0 ? line : line.Substring(0, sp);
+            string arg = sp < 0 ? string.Empty : line.Substring(sp + 1).Trim();
+            Say(line);
+            switch (cmd)
+            {
+                case "frames": Frames(int.Parse(arg)); break;
+                case "load": SuperController.singleton.Load(arg); Frames(1); break;
+                case "key": Engine.PressKeys(arg.Split('+').Select(k => (KeyCode)Enum.Parse(typeof(KeyCode), k.Trim())).ToArray()); Frames(1); break;
+                case "click": if (!Engine.Click(arg)) Say("nothing to click: " + arg); Frames(1); break;
+                case "screen": Say("--- screen ---"); foreach (var t in Engine.ScreenText()) Console.Out.WriteLine(t); Say("--- end ---"); break;
+                case "quit": Engine.Quit(); Say("bye"); return false;
+                default: Say("unknown command: " + cmd); break;
+            }
+            return true;
+        }
+
+        /// <summary>N frames at VaM's pace (60 per second).</summary>
+        private static void Frames(int n)
+        {
+            for (int i = 0; i < n; i++)
+            {
+                int wait = (int)((_lastFrame + 1f / 60f - Time.realtimeSinceStartup) * 1000f);
+                if (wait > 0) Thread.Sleep(wait);
+                _lastFrame = Time.realtimeSinceStartup;
+                Engine.Frame();
+            }
+        }
+
+        private static void Say(string text) { Console.Out.WriteLine("> " + text); }
+    }
+}

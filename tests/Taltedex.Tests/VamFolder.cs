@@ -1,0 +1,99 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Compression;
+using System.Text;
+
+namespace Taltedex.Tests
+{
+    /// <summary>A small VaM folder in the temp directory (layout: ../shared/VAM-FORMATS.md).</summary>
+    public sealed class VamFolder : IDisposable
+    {
+        public readonly string Root = Path.Combine(Path.GetTempPath(), "taltedex-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+
+        public VamFolder()
+        {
+            foreach (var d in new[] { "AddonPackages", "Saves/scene", "Custom", "BepInEx/config" })
+                Directory.CreateDirectory(Path.Combine(Root, d));
+        }
+
+        public string PathOf(string relative) { return Path.Combine(Root, relative); }
+
+        /// <summary>A loose file under the VaM folder.</summary>
+        public VamFolder File(string relative, string content)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(PathOf(relative)));
+            System.IO.File.WriteAllText(PathOf(relative), content);
+            return this;
+        }
+
+        public VamFolder Bytes(string relative, byte[] content)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(PathOf(relative)));
+            System.IO.File.WriteAllBytes(PathOf(relative), content);
+            return this;
+        }
+
+        /// <summary>AddonPackages/Creator.Package.Version.var: a meta.json by default, then the entries as (path, content) pairs.</summary>
+        public VamFolder Var(string uid, params string[] pathsAndContents)
+        {
+            string file = PathOf("AddonPackages/" + uid + ".var");
+            using (var zip = ZipFile.Open(file, ZipArchiveMode.Create))
+            {
+                bool meta = false;
+                for (int i = 0; i + 1 < pathsAndContents.Length; i += 2)
+                {
+                    meta |= pathsAndContents[i] == "meta.json";
+                    Put(zip, pathsAndContents[i], pathsAndContents[i + 1]);
+                }
+                if (!meta)
+                    Put(zip, "meta.json", "{\"licenseType\": \"CC BY\", \"creatorName\": \"" + uid.Split('.')[0] +
+                        "\", \"packageName\": \"" + uid.Split('.')[1] + "\", \"dependencies\": {}}");
+            }
+            return this;
+        }
+
+        private static void Put(ZipArchive zip, string path, string content)
+        {
+            using (var w = new StreamWriter(zip.CreateEntry(path).Open(), new UTF8Encoding(false))) w.Write(content);
+        }
+
+        /// <summary>One setting in BepInEx/config/GUID.cfg, as a user would write it before starting VaM.</summary>
+        public VamFolder Config(string guid, string section, string key, string value)
+        {
+            System.IO.File.AppendAllText(PathOf("BepInEx/config/" + guid + ".cfg"), "[" + section + "]\n" + key + " = " + value + "\n\n");
+            return this;
+        }
+
+        /// <summary>Runs the host on this folder with these commands (quit is added) and returns all it printed.</summary>
+        public string Run(params string[] commands) { return HostRun.Run(Root, commands); }
+
+        public void Dispose() { try { Directory.Delete(Root, true); } catch (IOException) { } }
+    }
+
+    public static class HostRun
+    {
+        /// <summary>examples/VamHost, built beside these tests, run as the program it is.</summary>
+        public static string Run(string vamFolder, params string[] commands)
+        {
+            var bin = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
+            string config = bin.Parent.Name, tfm = bin.Name;
+            string repo = bin.Parent.Parent.Parent.Parent.Parent.FullName;
+            string dll = Path.Combine(repo, "examples", "VamHost", "bin", config, tfm, "VamHost.dll");
+            var psi = new ProcessStartInfo("dotnet", "\"" + dll + "\" \"" + vamFolder + "\"")
+            {
+                RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false,
+            };
+            using (var p = Process.Start(psi))
+            {
+                var err = p.StandardError.ReadToEndAsync();
+                var output = p.StandardOutput.ReadToEndAsync();
+                foreach (var c in commands) p.StandardInput.WriteLine(c);
+                p.StandardInput.WriteLine("quit");
+                p.StandardInput.Close();
+                if (!p.WaitForExit(120000)) { p.Kill(); throw new TimeoutException("host did not quit:\n" + output.Result); }
+                return output.Result + err.Result;
+            }
+        }
+    }
+}
