@@ -7,7 +7,7 @@ using HarmonyLib;
 using Taltedex.Optimization;
 using MVR.FileManagement;
 
-namespace VamBootFix
+namespace Taltedex.Optimization.BootFix
 {
     internal sealed class BootFixPlugin : TaltedexModule
     {

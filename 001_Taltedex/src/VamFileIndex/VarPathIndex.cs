@@ -5,7 +5,7 @@ using System.Text.RegularExpressions;
 using HarmonyLib;
 using MVR.FileManagement;
 
-namespace VamFileIndex
+namespace Taltedex.Optimization.FileIndex
 {
     internal static class VarPathIndex
     {

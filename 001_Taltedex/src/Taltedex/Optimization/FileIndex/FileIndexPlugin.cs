@@ -54,6 +54,7 @@ namespace Taltedex.Optimization.FileIndex
 
             _harmony = new Harmony(Guid);
             Patch(VarPathIndex.M_FindVarFilesRegex, "FileManager.FindVarFilesRegex", "FindVarFilesRegexPrefix");
+            Patch(VarPathIndex.M_FindVarDirectories, "FileManager.FindVarDirectories", "FindVarDirectoriesPrefix");
 
             if (_failures.Count > 0)
             {
@@ -113,21 +114,21 @@ namespace Taltedex.Optimization.FileIndex
         public override void LogStats(ManualLogSource log)
         {
             log.LogInfo(string.Format(
-                "[FileIndex] {0} file searches served from the index. {1} build(s), {2} group keys scanned, " +
+                "[FileIndex] {0} file searches and {6} directory searches served from the index. {1} build(s), {2} group keys scanned, " +
                 "{3} selection cache purge(s). Fallbacks: {4} collection missing, {5} error(s).",
                 VarPathIndex.FilesServed, VarPathIndex.Builds, VarPathIndex.ScannedGroups,
-                VarPathIndex.SelectionPurges, VarPathIndex.NotReady, VarPathIndex.Errors));
+                VarPathIndex.SelectionPurges, VarPathIndex.NotReady, VarPathIndex.Errors, VarPathIndex.DirsServed));
             if (VarPathIndex.Verify)
             {
                 // Zéro requête vérifiée = INCONCLUSIF, pas validé.
                 string verdict = VarPathIndex.Divergences > 0
                     ? "NE PAS DESACTIVER Verify: the index diverges, see the DIVERGENCE lines above."
-                    : VarPathIndex.FilesServed == 0
+                    : VarPathIndex.FilesServed + VarPathIndex.DirsServed == 0
                         ? "NOTHING VERIFIED: no request went through the index this session. This is NOT a pass — replay a session that browses folders."
-                        : "Index matches native over " + VarPathIndex.FilesServed + " verified request(s) — Verify can go back to false.";
+                        : "Index matches native over " + (VarPathIndex.FilesServed + VarPathIndex.DirsServed) + " verified request(s) — Verify can go back to false.";
                 log.LogInfo(string.Format(
                     "[FileIndex] VERIFICATION: {0} divergence(s) over {1} verified request(s), {2} entries re-scanned natively. {3}",
-                    VarPathIndex.Divergences, VarPathIndex.FilesServed, VarPathIndex.ScannedEntriesNative, verdict));
+                    VarPathIndex.Divergences, VarPathIndex.FilesServed + VarPathIndex.DirsServed, VarPathIndex.ScannedEntriesNative, verdict));
             }
         }
     }
