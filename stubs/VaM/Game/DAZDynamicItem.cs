@@ -16,7 +16,7 @@ public partial class DAZDynamicItem : JSONStorable
     public string packageLicense;
     public bool isLatestVersion = true;
     public string version;
-    public string tags;
+    public string[] tags;
     public bool isRealItem = true;
     public bool active;
     public Transform UIbucket;
