@@ -76,6 +76,12 @@ namespace uFileBrowser
             searchLower = null;
         }
 
+        protected void UpdateFileListCache()
+        {
+            UpdateFileListCacheThreadSafe();
+            SyncSort();
+        }
+
         protected void UpdateFileListCacheThreadSafe()
         {
         }
