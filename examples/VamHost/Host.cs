@@ -74,6 +74,7 @@ namespace VamHost
             {
                 case "frames": Frames(int.Parse(arg)); break;
                 case "load": SuperController.singleton.Load(arg); Frames(1); break;
+                case "atoms": foreach (var a in SuperController.singleton.GetAtoms()) Say("atom " + a.uid + " (" + a.type + ")"); break;
                 case "key": Engine.PressKeys(arg.Split('+').Select(k => (KeyCode)Enum.Parse(typeof(KeyCode), k.Trim())).ToArray()); Frames(1); break;
                 case "click": if (!Engine.Click(arg)) Say("nothing to click: " + arg); Frames(1); break;
                 case "screen": Say("--- screen ---"); foreach (var t in Engine.ScreenText()) Console.Out.WriteLine(t); Say("--- end ---"); break;
