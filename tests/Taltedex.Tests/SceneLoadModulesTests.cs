@@ -14,6 +14,26 @@ namespace Taltedex.Tests
         }
 
         [Fact]
+        public void RestoreFixWearsAnItemSavedFromAPackageVersionNoLongerInstalled()
+        {
+            const string item = "Custom/Clothing/Female/Alice/Dress/Dress.vam";
+            using (var vam = new VamFolder())
+            {
+                vam.Var("Alice.Outfits.2", item, "{\"itemType\": \"ClothingFemale\", \"uid\": \"Alice:Dress\", \"displayName\": \"Dress\", \"creatorName\": \"Alice\"}",
+                        "Custom/Clothing/Female/Alice/Dress/Dress.vaj", "{}", "Custom/Clothing/Female/Alice/Dress/Dress.vab", "")
+                   .File("Saves/scene/old.json", "{\"atoms\": [{\"id\": \"Person\", \"type\": \"Person\", \"on\": \"true\", \"storables\": [" +
+                         "{\"id\": \"geometry\", \"clothing\": [{\"id\": \"Alice.Outfits.1:/" + item + "\", \"enabled\": \"true\"}], \"hair\": []}]}]}");
+
+                string output = vam.Run("load Saves/scene/old.json", "frames 10", "clothing Person", "screen");
+                Assert.Contains("[RestoreFix] Alice.Outfits.1:/" + item + " -> Alice.Outfits.2:/" + item, output);
+                Assert.Contains("[RestoreFix] 1 item id(s) repointed", output);
+                string screen = output.Substring(output.IndexOf("--- screen ---"));
+                Assert.Contains("Show: Active", screen);
+                Assert.Contains("Dress", screen);
+            }
+        }
+
+        [Fact]
         public void LoadGateRefusesASecondLoadWhileTheFirstRuns()
         {
             using (var vam = TwoScenes())
