@@ -212,7 +212,7 @@ namespace Taltedex.Optimization.LazyItems {
             public bool IsHair;
         }
 
-        private static readonly Catalog[] Catalogs = {
+        internal static readonly Catalog[] Catalogs = {
             new Catalog { SearchPath = "Custom/Clothing/Female/", Gender = DAZDynamicItem.Gender.FEMALE, IsHair = false },
             new Catalog { SearchPath = "Custom/Clothing/Male/",   Gender = DAZDynamicItem.Gender.MALE,   IsHair = false },
             new Catalog { SearchPath = "Custom/Hair/Female/",     Gender = DAZDynamicItem.Gender.FEMALE, IsHair = true  },

@@ -503,7 +503,7 @@ namespace Taltedex.Optimization.MorphStore
             }
         }
 
-        private static void RelabelTabs(Transform parent, int firstPage)
+        internal static void RelabelTabs(Transform parent, int firstPage)
         {
             for (int i = 0; i < parent.childCount; i++)
             {
@@ -535,7 +535,7 @@ namespace Taltedex.Optimization.MorphStore
             WirePager(next, () => OnNext(ui, b));
         }
 
-        private static Transform MakePagerButton(Transform parent, Transform prefab, string name,
+        internal static Transform MakePagerButton(Transform parent, Transform prefab, string name,
                                                  string label, bool interactable)
         {
             var btn = UnityEngine.Object.Instantiate(prefab);
@@ -558,7 +558,7 @@ namespace Taltedex.Optimization.MorphStore
         }
 
         // Only the value-change to "on" is wired.
-        private static void WirePager(Transform t, UnityAction action)
+        internal static void WirePager(Transform t, UnityAction action)
         {
             var toggle = t.GetComponentInChildren<Toggle>(true);
             if (toggle == null) return;
@@ -567,7 +567,7 @@ namespace Taltedex.Optimization.MorphStore
         }
 
         // The pager is rebuilt on every rebind; drop the previous buttons first.
-        private static void DestroySentinels(Transform parent)
+        internal static void DestroySentinels(Transform parent)
         {
             for (int i = parent.childCount - 1; i >= 0; i--)
             {
