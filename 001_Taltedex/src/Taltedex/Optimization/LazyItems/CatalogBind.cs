@@ -236,14 +236,14 @@ namespace Taltedex.Optimization.LazyItems {
         }
 
         /// <summary>Une tuile d'entrée pas encore créée : son nom affiché et son créateur, lus dans l'index.</summary>
-        public static void InstantiateControlPostfix(GenerateDAZDynamicSelectorUI __instance, Transform __result, int index) {
-            if (!LazyItemsPlugin.BindUI || __result == null) return;
+        public static void InstantiateControlPostfix(GenerateDAZDynamicSelectorUI __instance, Transform __0, int index) {
+            if (!LazyItemsPlugin.BindUI || __0 == null) return;
             try {
                 Bound b;
                 if (!State.TryGetValue(__instance, out b) || b.Shown == null) return;
                 if (index < 0 || index >= b.Shown.Count || b.Shown[index].Live != null) return;
                 ItemIndex.Entry e = b.Shown[index].Entry;
-                Text[] texts = __result.GetComponentsInChildren<Text>(true);
+                Text[] texts = __0.GetComponentsInChildren<Text>(true);
                 if (texts.Length > 0) texts[0].text = e.DisplayName;
                 if (texts.Length > 1) texts[1].text = e.CreatorName;
             } catch (Exception ex) {

@@ -79,7 +79,7 @@ namespace Taltedex.Optimization.LazyItems {
             var idx = new ItemIndex { _refreshTime = FileManager.lastPackageRefreshTime };
             bool dedup = LazyItemsPlugin.DedupCatalog;
             var files = new List<FileEntry>();
-            FileManager.FindAllFilesRegex(searchPath.TrimEnd('/'), @"\.vam$", files, false);
+            FileManager.FindAllFilesRegex(searchPath.TrimEnd('/'), @"\.vam$", files);
 
             var sig = new StringBuilder();
             foreach (FileEntry fe in files)
