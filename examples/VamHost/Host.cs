@@ -80,11 +80,16 @@ namespace VamHost
                 case "find": { var a = arg.Split(' '); var found = new List<FileEntry>(); FileManager.FindAllFilesRegex(a[0], a[1], found);
                     Say(found.Count + " file(s): " + string.Join(", ", found.Select(f => f.Uid)) + "; " + FileManager.FindVarDirectories(a[0], true).Count + " package folder(s)"); break; }
                 case "refresh": FileManager.Refresh(); break;
+                case "clothing": case "hair": { var s = Person(arg); s.clothingSelectorUI.gameObject.SetActive(cmd == "clothing"); s.hairSelectorUI.gameObject.SetActive(cmd == "hair");
+                    Say(s.clothingItems.Length + " clothing item(s), " + s.hairItems.Length + " hair item(s) made"); Frames(1); break; }
+                case "wear": { var a = arg.Split(' '); var s = Person(a[0]); Say((s.SetActiveClothingItem(a[1], true) || s.SetActiveHairItem(a[1], true) ? "worn: " : "no item: ") + a[1]); Frames(1); break; }
                 case "quit": Engine.Quit(); Say("bye"); return false;
                 default: Say("unknown command: " + cmd); break;
             }
             return true;
         }
+
+        private static DAZCharacterSelector Person(string atom) { return (DAZCharacterSelector)SuperController.singleton.GetAtomByUid(atom).GetStorableByID("geometry"); }
 
         /// <summary>N frames at VaM's pace (60 per second).</summary>
         private static void Frames(int n)

@@ -80,10 +80,6 @@ public partial class DAZCharacterSelector : JSONStorable
         if (!string.IsNullOrEmpty(item.backupId) && !byId.ContainsKey(item.backupId)) byId[item.backupId] = item;
     }
 
-    protected void SyncCustomItems(DAZDynamicItem.Gender gender, DAZDynamicItem[] existingItems, string searchPath, Transform prefab, Transform container)
-    {
-    }
-
     public override void RestoreFromJSON(JSONClass jc, bool restorePhysical = true, bool restoreAppearance = true, JSONArray presetAtoms = null, bool setMissingToDefault = true)
     {
         base.RestoreFromJSON(jc, restorePhysical, restoreAppearance, presetAtoms, setMissingToDefault);
