@@ -73,7 +73,7 @@ namespace Taltedex.Tests
         {
             using (var vam = Catalog())
             {
-                string output = vam.Run("frames 2", "load Saves/scene/worn.json", "frames 10", "clothing Person", "click Show: Active", "screen",
+                string output = vam.Run("load Saves/scene/worn.json", "frames 10", "clothing Person", "click Show: Active", "screen",
                                         "click >", "screen", "click Scarf", "click Show: All", "screen");
                 Assert.Contains("panel[clothing] show=All -> 2 laid out of 5, window 1..1/3 pages", output);
                 Assert.EndsWith("<\n1\n>\nBoots\nAlice\nDress\nAlice\n", Screen(output, 0));

@@ -17,7 +17,8 @@ public partial class DAZCharacterSelector
     public DAZClothingItem[] clothingItems { get { return _clothingItemById.Values.Distinct().ToArray(); } }
     public DAZHairGroup[] hairItems { get { return _hairItemById.Values.Distinct().ToArray(); } }
 
-    protected void Awake()
+    // At start (the morph side has Awake): the bodies, containers, prefabs, panels, then the catalog scan.
+    protected void Start()
     {
         _selectedCharacter = Character("Female", false);
         femalePlaceholderCharacter = Character("FemalePlaceholder", false);
