@@ -16,24 +16,10 @@ namespace Taltedex.UI
                 rt.offsetMin = Vector2.zero; rt.offsetMax = Vector2.zero;
                 return;
             }
-            if (scroll.parent == panel)
-            {
-                rt.anchorMin = scroll.anchorMin; rt.anchorMax = scroll.anchorMax;
-                rt.pivot = scroll.pivot;
-                rt.offsetMin = scroll.offsetMin; rt.offsetMax = scroll.offsetMax;
-                return;
-            }
-            // Deeper in the panel: the scroll view's corners brought into the panel's space, measured from
-            // its bottom-left corner.
-            var corners = new Vector3[4];
-            scroll.GetWorldCorners(corners);
-            Vector3 min = panel.InverseTransformPoint(corners[0]);
-            Vector3 max = panel.InverseTransformPoint(corners[2]);
-            Rect r = panel.rect;
-            rt.anchorMin = Vector2.zero; rt.anchorMax = Vector2.zero;
-            rt.pivot = new Vector2(0.5f, 0.5f);
-            rt.offsetMin = new Vector2(min.x - r.xMin, min.y - r.yMin);
-            rt.offsetMax = new Vector2(max.x - r.xMin, max.y - r.yMin);
+            // The scroll view is a child of the panel (the probe and the view are drawn as its siblings).
+            rt.anchorMin = scroll.anchorMin; rt.anchorMax = scroll.anchorMax;
+            rt.pivot = scroll.pivot;
+            rt.offsetMin = scroll.offsetMin; rt.offsetMax = scroll.offsetMax;
         }
     }
 }

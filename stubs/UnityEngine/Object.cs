@@ -169,6 +169,7 @@ namespace UnityEngine
         public Vector3 localPosition { get; set; }
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
+        public Vector3 lossyScale { get { var s = parentRef == null ? Vector3.one : parentRef.lossyScale; return new Vector3(s.x * localScale.x, s.y * localScale.y, s.z * localScale.z); } }
         public Vector3 localEulerAngles { get; set; }
 
         // World position: the parent's plus the local offset (no rotation or scale in the stand-in).
