@@ -24,7 +24,7 @@ namespace Taltedex.UI
         internal static void Tick()
         {
             if (_enabled == null || !_enabled.Value || Plugin.Log == null) return;
-            if (Plugin.IsTextInputFocused() || !Input.GetKeyDown(_key.Value.MainKey)) return;
+            if (Plugin.IsTextInputFocused() || !_key.Value.IsDown()) return;
 
             var sb = new StringBuilder();
             sb.AppendLine("[UiTreeDump] UI tree");

@@ -77,6 +77,8 @@ namespace VamHost
                 case "key": Engine.PressKeys(arg.Split('+').Select(k => (KeyCode)Enum.Parse(typeof(KeyCode), k.Trim())).ToArray()); Frames(1); break;
                 case "click": if (!Engine.Click(arg)) Say("nothing to click: " + arg); Frames(1); break;
                 case "screen": Say("--- screen ---"); foreach (var t in Engine.ScreenText()) Console.Out.WriteLine(t); Say("--- end ---"); break;
+                case "plugins": MVRPluginManagerUI.Open(arg); Frames(1); break;
+                case "select": if (arg.Length == 0) SuperController.singleton.ClearSelection(); else SuperController.singleton.SelectController(SuperController.singleton.GetAtomByUid(arg).mainController); Frames(1); break;
                 case "quit": Engine.Quit(); Say("bye"); return false;
                 default: Say("unknown command: " + cmd); break;
             }
