@@ -92,6 +92,8 @@ namespace UnityEngine
                 components[0] = rt;
                 return rt;
             }
+            // [RequireComponent(typeof(RectTransform))] of Unity's UI graphics.
+            if (typeof(UI.Graphic).IsAssignableFrom(type)) AddComponent(typeof(RectTransform));
             var c = (Component)Activator.CreateInstance(type, true);
             c.gameObjectRef = this;
             components.Add(c);
