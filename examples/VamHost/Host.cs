@@ -79,6 +79,9 @@ namespace VamHost
                 case "screen": Say("--- screen ---"); foreach (var t in Engine.ScreenText()) Console.Out.WriteLine(t); Say("--- end ---"); break;
                 case "plugins": MVRPluginManagerUI.Open(arg); Frames(1); break;
                 case "select": if (arg.Length == 0) SuperController.singleton.ClearSelection(); else SuperController.singleton.SelectController(SuperController.singleton.GetAtomByUid(arg).mainController); Frames(1); break;
+                case "find": { var a = arg.Split(' '); var found = new List<FileEntry>(); FileManager.FindAllFilesRegex(a[0], a[1], found);
+                    Say(found.Count + " file(s): " + string.Join(", ", found.Select(f => f.Uid)) + "; " + FileManager.FindVarDirectories(a[0], true).Count + " package folder(s)"); break; }
+                case "refresh": FileManager.Refresh(); break;
                 case "quit": Engine.Quit(); Say("bye"); return false;
                 default: Say("unknown command: " + cmd); break;
             }
