@@ -98,7 +98,6 @@ public class MVRPluginManager : JSONStorable
         MVRScript script = go.AddComponent<MVRScript>();
         script.storeId = go.name;
         script.containingAtom = containingAtom;
-        script.manager = this;
         foreach (Match m in FloatParam.Matches(classSource))
             script.RegisterFloat(new JSONStorableFloat(m.Groups[1].Value, 0f, null, 0f, 1f));
         var sc = new MVRScriptController { name = className, gameObject = go, script = script };
@@ -155,7 +154,6 @@ public class MVRScriptController
 
 public class MVRScript : JSONStorable
 {
-    public MVRPluginManager manager;
 }
 
 public class JSONStorableUrl : JSONStorableParam
