@@ -26,6 +26,7 @@ namespace Taltedex.UI
     {
         private const int ScenesPerPage = 8;
         private static readonly FieldInfo QueuedImagesField = AccessTools.Field(typeof(ImageLoaderThreaded), "queuedImages");
+        private static readonly FieldInfo WaitFlagsField = AccessTools.Field(typeof(SuperController), "waitResumeSimulationFlags");
         private static readonly System.Random Pick = new System.Random();
 
         private readonly float _refreshSeconds;
@@ -185,10 +186,14 @@ namespace Taltedex.UI
         public void SyncStartupProgress(SuperController sc) { _startupProgress = Progress(sc); }
         public void SyncSceneProgress(SuperController sc) { _sceneProgress = Progress(sc); }
 
-        // The reasons VaM's simulation is still held back by (its unraised wait flags).
+        // What VaM's simulation is still held back by: its unraised wait flags.
         public void SyncWaitReasons(SuperController sc)
         {
-            _waitReasons = sc != null ? string.Join(", ", sc.GetWaitReasons().ToArray()) : string.Empty;
+            List<AsyncFlag> flags = sc != null && WaitFlagsField != null ? WaitFlagsField.GetValue(sc) as List<AsyncFlag> : null;
+            List<string> names = new List<string>();
+            if (flags != null)
+                foreach (AsyncFlag flag in flags) if (!flag.Raised) names.Add(flag.Name);
+            _waitReasons = string.Join(", ", names.ToArray());
         }
 
         public void SyncImageProgress(ImageLoaderThreaded loader)
@@ -296,9 +301,8 @@ namespace Taltedex.UI
         // VaM's own loading slider.
         private static float Progress(SuperController sc)
         {
-            Slider slider = sc != null ? sc.loadingProgress : null;
-            if (slider == null || slider.maxValue <= slider.minValue) return -1f;
-            return Mathf.Clamp01((slider.value - slider.minValue) / (slider.maxValue - slider.minValue));
+            if (sc == null || sc.loadingProgressMax <= 0) return -1f;
+            return Mathf.Clamp01((float)sc.loadingProgress / sc.loadingProgressMax);
         }
 
         private void RefreshEnvironment()
@@ -306,7 +310,7 @@ namespace Taltedex.UI
             TaltedexEnvironment.RequestSceneScan(false);
             TaltedexEnvironment.Snapshot s = TaltedexEnvironment.Capture();
             string scenes = s.Scenes < 0 ? s.ScenesStatus
-                : TaltedexEnvironment.FormatCount(s.Scenes) + " (" + TaltedexEnvironment.FormatCount(s.ScenesInPackages) + " in packages) " + s.ScenesStatus;
+                : (TaltedexEnvironment.FormatCount(s.Scenes) + " (" + TaltedexEnvironment.FormatCount(s.ScenesInPackages) + " in packages) " + s.ScenesStatus).TrimEnd();
             _environmentInfo.text = "Taltedex UI " + Plugin.Version
                 + "\nPackages " + TaltedexEnvironment.FormatCount(s.Packages) + " (" + TaltedexEnvironment.FormatCount(s.PackagesEnabled) + " enabled)"
                 + "\nScenes " + scenes

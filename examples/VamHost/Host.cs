@@ -58,6 +58,7 @@ namespace VamHost
             FileManager.Refresh();
             var vam = new GameObject("SceneManager");
             vam.AddComponent<ImageLoaderThreaded>();
+            vam.AddComponent<URLAudioClipManager>();
             vam.AddComponent<SuperController>();
             Frames(2);
         }
@@ -76,6 +77,7 @@ namespace VamHost
                 case "load": SuperController.singleton.Load(arg); Frames(1); break;
                 case "key": Engine.PressKeys(arg.Split('+').Select(k => (KeyCode)Enum.Parse(typeof(KeyCode), k.Trim())).ToArray()); Frames(1); break;
                 case "click": if (!Engine.Click(arg)) Say("nothing to click: " + arg); Frames(1); break;
+                case "type": foreach (var f in UnityEngine.Object.FindObjectsOfType<UnityEngine.UI.InputField>()) f.text = arg; Frames(1); break;
                 case "screen": Say("--- screen ---"); foreach (var t in Engine.ScreenText()) Console.Out.WriteLine(t); Say("--- end ---"); break;
                 case "quit": Engine.Quit(); Say("bye"); return false;
                 default: Say("unknown command: " + cmd); break;
