@@ -16,6 +16,8 @@ public partial class Atom : MonoBehaviour
         { "geometry", typeof(DAZCharacterSelector) },
         { "PluginManager", typeof(MVRPluginManager) },
         { "textures", typeof(DAZCharacterTextureControl) },
+        { "AudioSource", typeof(AudioSourceControl) },
+        { "asset", typeof(CustomUnityAssetLoader) },
     };
 
     private readonly List<JSONStorable> _storables = new List<JSONStorable>();

@@ -36,6 +36,9 @@ public partial class SuperController : MonoBehaviour
 
     protected void Start()
     {
+        // VaM opens its default scene at startup.
+        onStartScene = FileManager.FileExists(StartSceneFile);
+        if (onStartScene) Load(StartSceneFile);
     }
 
     protected void Update()
@@ -79,6 +82,7 @@ public partial class SuperController : MonoBehaviour
 
     protected void CheckResumeSimulation()
     {
+        waitResumeSimulationFlags.RemoveAll(f => f.Raised);
     }
 
     protected IEnumerator LoadCo(bool clearOnly, bool loadMerge)
