@@ -17,6 +17,8 @@ public partial class Atom : MonoBehaviour
         { "PluginManager", typeof(MVRPluginManager) },
         { "control", typeof(FreeControllerV3) },
         { "textures", typeof(DAZCharacterTextureControl) },
+        { "AudioSource", typeof(AudioSourceControl) },
+        { "asset", typeof(CustomUnityAssetLoader) },
     };
 
     private readonly List<JSONStorable> _storables = new List<JSONStorable>();
