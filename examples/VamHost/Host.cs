@@ -17,6 +17,7 @@ namespace VamHost
     {
         private static readonly ManualLogSource BepLog = BepInEx.Logging.Logger.CreateLogSource("BepInEx");
         private static float _lastFrame;
+        private static uFileBrowser.FileBrowser _browser;
 
         public static void Boot(string vamFolder)
         {
@@ -80,10 +81,20 @@ namespace VamHost
                 case "find": { var a = arg.Split(' '); var found = new List<FileEntry>(); FileManager.FindAllFilesRegex(a[0], a[1], found);
                     Say(found.Count + " file(s): " + string.Join(", ", found.Select(f => f.Uid)) + "; " + FileManager.FindVarDirectories(a[0], true).Count + " package folder(s)"); break; }
                 case "refresh": FileManager.Refresh(); break;
+                case "browse": { var a = arg.Split(' '); if (a.Length > 1) Browser().limit = int.Parse(a[1]); Browser().GotoDirectory(a[0], null, true); Frames(1); break; }
+                case "search": Browser().searchField.text = arg; Frames(1); break;
+                case "page": Browser().page = int.Parse(arg); Frames(1); break;
                 case "quit": Engine.Quit(); Say("bye"); return false;
                 default: Say("unknown command: " + cmd); break;
             }
             return true;
+        }
+
+        /// <summary>VaM's scene browser (a file browser of scene .json files on its own canvas).</summary>
+        private static uFileBrowser.FileBrowser Browser()
+        {
+            if (_browser == null) { _browser = new GameObject("FileBrowser", typeof(Canvas)).AddComponent<uFileBrowser.FileBrowser>(); _browser.fileFormat = "json"; }
+            return _browser;
         }
 
         /// <summary>N frames at VaM's pace (60 per second).</summary>

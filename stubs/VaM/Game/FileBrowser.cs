@@ -71,21 +71,6 @@ namespace uFileBrowser
         protected int _limitXMultiple = 20;
         protected int _totalPages = 1;
 
-        protected void ClearSearch()
-        {
-            searchLower = null;
-        }
-
-        protected void UpdateFileListCache()
-        {
-            UpdateFileListCacheThreadSafe();
-            SyncSort();
-        }
-
-        protected void UpdateFileListCacheThreadSafe()
-        {
-        }
-
         protected void SyncSort()
         {
             sortedFilesAndDirs = new List<FileAndDirInfo>(cachedDirs);
@@ -93,18 +78,10 @@ namespace uFileBrowser
             SyncDisplayed();
         }
 
-        protected void SyncDisplayed()
-        {
-        }
-
         protected void HideButton(FileButton fb)
         {
             fb.gameObject.SetActive(false);
             displayedFileButtons.Remove(fb);
-        }
-
-        protected void SyncFileButtonImage(FileButton fb)
-        {
         }
 
         protected FileButton CreateFileButton(string text, string path, bool dir, bool writeable, bool hidden, bool hiddenModifiable, bool favorite, bool isTemplate, bool isTemplateModifiable)
@@ -117,10 +94,6 @@ namespace uFileBrowser
             Text label = fb.GetComponentInChildren<Text>(true);
             if (label != null) label.text = text;
             return fb;
-        }
-
-        public void ClearImageQueue()
-        {
         }
 
         protected IEnumerator DelaySetScroll(float scrollPos)
