@@ -1,0 +1,64 @@
+using System;
+using Xunit;
+
+namespace Taltedex.Tests
+{
+    public class SceneBrowserTests
+    {
+        private const string Scene = "{\"atoms\": []}";
+
+        private static VamFolder Library()
+        {
+            return new VamFolder()
+                .File("Saves/scene/Loose1.json", Scene).File("Saves/scene/Loose2.json", Scene).File("Saves/scene/Loose3.json", Scene)
+                .File("Saves/person/Me.json", Scene)
+                .Var("Alice.Scenes.1", "Saves/scene/AliceA.json", Scene, "Saves/scene/AliceB.json", Scene, "Saves/person/AliceP.json", Scene)
+                .Var("Bob.Scenes.2", "Saves/scene/BobA.json", Scene, "Saves/scene/BobB.json", Scene);
+        }
+
+        // The text shown by the n-th "screen" command of a run.
+        private static string Screen(string output, int n)
+        {
+            var blocks = output.Split("> --- screen ---");
+            return blocks[n + 1].Substring(0, blocks[n + 1].IndexOf("> --- end ---", StringComparison.Ordinal));
+        }
+
+        [Fact]
+        public void PagesSearchesAndFiltersByCreatorThroughThePatchedBrowser()
+        {
+            using (var vam = Library())
+            {
+                string output = vam.Run("browse Saves/scene", "screen", "search alice", "screen", "search",
+                    "browse Saves/scene 2", "page 2", "screen", "click Bob (2)", "screen");
+                Assert.Contains("[SceneBrowser] active.", output);
+
+                Assert.Contains("1-7 of 7", Screen(output, 0));
+                Assert.Contains("Local (3)", Screen(output, 0));
+                Assert.Contains("1-2 of 2", Screen(output, 1));
+                Assert.DoesNotContain("BobA.json", Screen(output, 1));
+                Assert.Contains("3-4 of 7", Screen(output, 2));
+                Assert.Contains("BobA.json", Screen(output, 2));
+
+                // A creator toggled on: only theirs, back on page 1.
+                string filtered = Screen(output, 3);
+                Assert.Contains("1-2 of 2", filtered);
+                Assert.Contains("BobB.json", filtered);
+                Assert.DoesNotContain("Loose1.json", filtered);
+            }
+        }
+
+        [Fact]
+        public void TheZoneIsRebuiltFromANewListingAndDropsAnAbsentCreator()
+        {
+            using (var vam = Library())
+            {
+                string output = vam.Run("browse Saves/scene", "click Bob (2)", "browse Saves/person", "screen");
+                string person = Screen(output, 0);
+                Assert.Contains("Alice (1)", person);
+                Assert.Contains("Local (1)", person);
+                Assert.DoesNotContain("Bob", person);
+                Assert.Contains("1-2 of 2", person);
+            }
+        }
+    }
+}
