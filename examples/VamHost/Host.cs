@@ -88,6 +88,9 @@ namespace VamHost
                 case "browse": { var a = arg.Split(' '); if (a.Length > 1) Browser().limit = int.Parse(a[1]); Browser().GotoDirectory(a[0], null, true); Frames(1); break; }
                 case "search": Browser().searchField.text = arg; Frames(1); break;
                 case "page": Browser().page = int.Parse(arg); Frames(1); break;
+                case "clothing": case "hair": { var s = Person(arg); s.clothingSelectorUI.gameObject.SetActive(cmd == "clothing"); s.hairSelectorUI.gameObject.SetActive(cmd == "hair");
+                    Say(s.clothingItems.Length + " clothing item(s), " + s.hairItems.Length + " hair item(s) made"); Frames(1); break; }
+                case "wear": { var a = arg.Split(' '); var s = Person(a[0]); Say((s.SetActiveClothingItem(a[1], true) || s.SetActiveHairItem(a[1], true) ? "worn: " : "no item: ") + a[1]); Frames(1); break; }
                 case "quit": Engine.Quit(); Say("bye"); return false;
                 default: Say("unknown command: " + cmd); break;
             }
@@ -100,6 +103,7 @@ namespace VamHost
             if (_browser == null) { _browser = new GameObject("FileBrowser", typeof(Canvas)).AddComponent<uFileBrowser.FileBrowser>(); _browser.fileFormat = "json"; }
             return _browser;
         }
+        private static DAZCharacterSelector Person(string atom) { return (DAZCharacterSelector)SuperController.singleton.GetAtomByUid(atom).GetStorableByID("geometry"); }
 
         /// <summary>N frames at VaM's pace (60 per second).</summary>
         private static void Frames(int n)
