@@ -74,6 +74,22 @@ namespace Taltedex.Tests
         }
 
         [Fact]
+        public void BackgroundFallsBackToLegacyFolderThenNone()
+        {
+            using (var vam = SceneFolder("Custom/Sounds/a.mp3"))
+            {
+                vam.Bytes("vb-background/old.png", Png).File("vb-background/notes.txt", "not an image");
+                string output = vam.Run("load Saves/scene/Party.json", "frames 2");
+                Assert.Contains("falling back to old 'vb-background'", output);
+                Assert.Contains("Background: old.png", output);
+                Directory.Delete(vam.PathOf("vb-background"), true);
+                output = vam.Run("load Saves/scene/Party.json", "frames 2", "screen");
+                Assert.DoesNotContain("Background", output);
+                Assert.Contains("Scene Party", output);
+            }
+        }
+
+        [Fact]
         public void ControlPanelSwitchWritesConfigAndFlagsRestart()
         {
             using (var vam = new VamFolder())
