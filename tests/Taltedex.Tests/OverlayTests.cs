@@ -54,6 +54,7 @@ namespace Taltedex.Tests
                 Assert.Contains("[ok] SuperController.Start completed", screens[0]);
                 Assert.Contains("Scene Party", screens[1]);
                 Assert.Contains("Atoms 0 / 5", screens[1]);
+                Assert.DoesNotContain("VaM loading...", screens[1]);
                 foreach (var line in new[] { "Scene load completed", "Atoms 5 / 5", "Persons 2 / 2", "Objects 3 / 3", "Images 3 / 3", "Morphs 4 / 4", "Sounds 1 / 1", "Bundles 1 / 1" })
                     Assert.Contains(line, screens[2]);
                 Assert.Equal(string.Empty, screens[3]);

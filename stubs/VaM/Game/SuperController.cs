@@ -88,6 +88,7 @@ public partial class SuperController : MonoBehaviour
     protected IEnumerator LoadCo(bool clearOnly, bool loadMerge)
     {
         isLoading = true;
+        ShowLoadingUI(true);
         if (!loadMerge)
         {
             foreach (Atom a in atoms) if (a != null) Destroy(a.gameObject);
@@ -134,6 +135,7 @@ public partial class SuperController : MonoBehaviour
         UpdateLoadingStatus("Post-Restore");
         yield return null;
         isLoading = false;
+        ShowLoadingUI(false);
         onStartScene = false;
         UpdateLoadingStatus("Load complete");
     }
