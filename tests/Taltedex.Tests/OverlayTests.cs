@@ -75,6 +75,17 @@ namespace Taltedex.Tests
         }
 
         [Fact]
+        public void SceneOverlayHidesAfterMaxSeconds()
+        {
+            using (var vam = SceneFolder("Custom/Sounds/a.mp3"))
+            {
+                vam.Config("taltedex.ui", "General", "SceneOverlayMaxSeconds", "0.05");
+                var screens = Screens(vam.Run("load Saves/scene/Party.json", "frames 8", "screen"));
+                Assert.Equal(string.Empty, screens[0]);
+            }
+        }
+
+        [Fact]
         public void BackgroundFallsBackToLegacyFolderThenNone()
         {
             using (var vam = SceneFolder("Custom/Sounds/a.mp3"))
