@@ -37,6 +37,7 @@ namespace Taltedex.Optimization.BootFix
             catch (Exception e)
             {
                 log.LogError("[BootFix] cache path unavailable — DISABLED: " + e.Message);
+                SelfDisabled = true;
                 return;
             }
 
@@ -44,6 +45,7 @@ namespace Taltedex.Optimization.BootFix
             if (refresh == null || !DictPresize.Ready)
             {
                 log.LogError("[BootFix] native target not found (FileManager changed?) — DISABLED.");
+                SelfDisabled = true;
                 return;
             }
 

@@ -49,6 +49,7 @@ namespace Taltedex.Optimization.FileIndex
             if (!VarPathIndex.Ready)
             {
                 log.LogError("[FileIndex] native target not found (FileManager changed?) — DISABLED.");
+                SelfDisabled = true;
                 return;
             }
 

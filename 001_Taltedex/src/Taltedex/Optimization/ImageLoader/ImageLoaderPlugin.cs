@@ -72,12 +72,14 @@ namespace Taltedex.Optimization.ImageLoader
                 if (!ImageLoaderBind.Ready)
                 {
                     _log.LogError("[ImageLoader] native member not found (ImageLoaderThreaded changed?) — DISABLED.");
+                    SelfDisabled = true;
                     return;
                 }
             }
             catch (Exception ex)
             {
                 _log.LogError("[ImageLoader] probing failed (" + ex.Message + ") — DISABLED.");
+                SelfDisabled = true;
                 return;
             }
 
@@ -88,6 +90,7 @@ namespace Taltedex.Optimization.ImageLoader
                 if (target == null)
                 {
                     _log.LogError("[ImageLoader] ImageLoaderThreaded.Update not found — DISABLED.");
+                    SelfDisabled = true;
                     return;
                 }
                 _harmony.Patch(target,

@@ -45,6 +45,7 @@ namespace Taltedex.Optimization.LazyPackages
             if (!PackageLazyOpen.Ready)
             {
                 log.LogError("[LazyPackages] native target not found (VarPackage changed?) — DISABLED.");
+                SelfDisabled = true;
                 return;
             }
 

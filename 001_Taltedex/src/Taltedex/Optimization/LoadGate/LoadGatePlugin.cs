@@ -38,6 +38,7 @@ namespace Taltedex.Optimization.LoadGate
             if (load == null || AccessTools.Field(typeof(SuperController), "isLoading") == null)
             {
                 log.LogError("[LoadGate] native target not found (SuperController changed?) — DISABLED.");
+                SelfDisabled = true;
                 return;
             }
 

@@ -32,6 +32,7 @@ namespace Taltedex.Optimization.Memory
             if (AccessTools.Field(typeof(SuperController), "isLoading") == null)
             {
                 log.LogError("[MemoryFix] native target not found (SuperController.isLoading changed?) — DISABLED.");
+                SelfDisabled = true;
                 return;
             }
             host.AddComponent<MemoryFixWatcher>();

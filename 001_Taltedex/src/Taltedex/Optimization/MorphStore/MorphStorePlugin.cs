@@ -79,6 +79,7 @@ namespace Taltedex.Optimization.MorphStore
                     "[MorphStore] store not found or empty (" + storePath
                     + ") — DISABLED (we do not empty the banks without being able to repopulate them). Run store-builder first.");
                 Store = null;
+                SelfDisabled = true;
                 return;
             }
 

@@ -42,6 +42,7 @@ namespace Taltedex.Optimization.RestoreFix
             if (clothing == null || hair == null)
             {
                 log.LogError("[RestoreFix] native target not found (DAZCharacterSelector changed?) — DISABLED.");
+                SelfDisabled = true;
                 return;
             }
 

@@ -37,6 +37,7 @@ namespace Taltedex.Optimization.SceneBrowser
             if (!FileBrowserBind.Ready)
             {
                 log.LogError("[SceneBrowser] native member not found (FileBrowser changed?) — DISABLED.");
+                SelfDisabled = true;
                 return;
             }
 
