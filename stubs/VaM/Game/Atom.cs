@@ -15,6 +15,7 @@ public partial class Atom : MonoBehaviour
     {
         { "geometry", typeof(DAZCharacterSelector) },
         { "PluginManager", typeof(MVRPluginManager) },
+        { "control", typeof(FreeControllerV3) },
         { "textures", typeof(DAZCharacterTextureControl) },
         { "AudioSource", typeof(AudioSourceControl) },
         { "asset", typeof(CustomUnityAssetLoader) },
