@@ -30,6 +30,17 @@ namespace Taltedex.Tests
         }
 
         [Fact]
+        public void PackageChangedBetweenBootsIsScannedAgain()
+        {
+            using (var vam = TwoPackages())
+            {
+                vam.Run();
+                File.SetLastWriteTime(vam.PathOf("AddonPackages/Bob.Looks.2.var"), System.DateTime.Now.AddMinutes(1));
+                Assert.Contains("1 package(s) rebuilt from the cache, 1 captured to it", vam.Run());
+            }
+        }
+
+        [Fact]
         public void TruncatedCacheIsRebuilt()
         {
             using (var vam = TwoPackages())
