@@ -17,6 +17,7 @@ namespace VamHost
     {
         private static readonly ManualLogSource BepLog = BepInEx.Logging.Logger.CreateLogSource("BepInEx");
         private static float _lastFrame;
+        private static uFileBrowser.FileBrowser _browser;
 
         public static void Boot(string vamFolder)
         {
@@ -58,6 +59,7 @@ namespace VamHost
             FileManager.Refresh();
             var vam = new GameObject("SceneManager");
             vam.AddComponent<ImageLoaderThreaded>();
+            vam.AddComponent<URLAudioClipManager>();
             vam.AddComponent<SuperController>();
             Frames(2);
         }
@@ -76,15 +78,32 @@ namespace VamHost
                 case "load": SuperController.singleton.Load(arg); Frames(1); break;
                 case "key": Engine.PressKeys(arg.Split('+').Select(k => (KeyCode)Enum.Parse(typeof(KeyCode), k.Trim())).ToArray()); Frames(1); break;
                 case "click": if (!Engine.Click(arg)) Say("nothing to click: " + arg); Frames(1); break;
+                case "type": foreach (var f in UnityEngine.Object.FindObjectsOfType<UnityEngine.UI.InputField>()) f.text = arg; Frames(1); break;
                 case "screen": Say("--- screen ---"); foreach (var t in Engine.ScreenText()) Console.Out.WriteLine(t); Say("--- end ---"); break;
+                case "plugins": MVRPluginManagerUI.Open(arg); Frames(1); break;
+                case "select": if (arg.Length == 0) SuperController.singleton.ClearSelection(); else SuperController.singleton.SelectController(SuperController.singleton.GetAtomByUid(arg).mainController); Frames(1); break;
                 case "find": { var a = arg.Split(' '); var found = new List<FileEntry>(); FileManager.FindAllFilesRegex(a[0], a[1], found);
                     Say(found.Count + " file(s): " + string.Join(", ", found.Select(f => f.Uid)) + "; " + FileManager.FindVarDirectories(a[0], true).Count + " package folder(s)"); break; }
                 case "refresh": FileManager.Refresh(); break;
+                case "browse": { var a = arg.Split(' '); if (a.Length > 1) Browser().limit = int.Parse(a[1]); Browser().GotoDirectory(a[0], null, true); Frames(1); break; }
+                case "search": Browser().searchField.text = arg; Frames(1); break;
+                case "page": Browser().page = int.Parse(arg); Frames(1); break;
+                case "clothing": case "hair": { var s = Person(arg); s.clothingSelectorUI.gameObject.SetActive(cmd == "clothing"); s.hairSelectorUI.gameObject.SetActive(cmd == "hair");
+                    Say(s.clothingItems.Length + " clothing item(s), " + s.hairItems.Length + " hair item(s) made"); Frames(1); break; }
+                case "wear": { var a = arg.Split(' '); var s = Person(a[0]); Say((s.SetActiveClothingItem(a[1], true) || s.SetActiveHairItem(a[1], true) ? "worn: " : "no item: ") + a[1]); Frames(1); break; }
                 case "quit": Engine.Quit(); Say("bye"); return false;
                 default: Say("unknown command: " + cmd); break;
             }
             return true;
         }
+
+        /// <summary>VaM's scene browser (a file browser of scene .json files on its own canvas).</summary>
+        private static uFileBrowser.FileBrowser Browser()
+        {
+            if (_browser == null) { _browser = new GameObject("FileBrowser", typeof(Canvas)).AddComponent<uFileBrowser.FileBrowser>(); _browser.fileFormat = "json"; }
+            return _browser;
+        }
+        private static DAZCharacterSelector Person(string atom) { return (DAZCharacterSelector)SuperController.singleton.GetAtomByUid(atom).GetStorableByID("geometry"); }
 
         /// <summary>N frames at VaM's pace (60 per second).</summary>
         private static void Frames(int n)

@@ -92,6 +92,8 @@ namespace UnityEngine
                 components[0] = rt;
                 return rt;
             }
+            // [RequireComponent(typeof(RectTransform))] of Unity's UI graphics.
+            if (typeof(UI.Graphic).IsAssignableFrom(type)) AddComponent(typeof(RectTransform));
             var c = (Component)Activator.CreateInstance(type, true);
             c.gameObjectRef = this;
             components.Add(c);
@@ -169,6 +171,7 @@ namespace UnityEngine
         public Vector3 localPosition { get; set; }
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
+        public Vector3 lossyScale { get { var s = parentRef == null ? Vector3.one : parentRef.lossyScale; return new Vector3(s.x * localScale.x, s.y * localScale.y, s.z * localScale.z); } }
         public Vector3 localEulerAngles { get; set; }
 
         // World position: the parent's plus the local offset (no rotation or scale in the stand-in).
