@@ -1,6 +1,4 @@
 using System.IO;
-using System.Threading;
-using System.Threading.Tasks;
 using Xunit;
 
 namespace Taltedex.Tests
@@ -35,11 +33,13 @@ namespace Taltedex.Tests
             using (var vam = Verified())
             using (var extra = new VamFolder().Var("Carl.New.1", "Saves/scene/carl.json", "{}"))
             {
-                // The package arrives once the host has booted (packages.bin is written by the boot's Refresh).
-                var run = Task.Run(() => vam.Run("find Saves/scene .*\\.json$", "frames 180", "refresh", "find Saves/scene .*\\.json$"));
-                while (!run.IsCompleted && !File.Exists(vam.PathOf("taltedex-cache/packages.bin"))) Thread.Sleep(10);
-                File.Copy(extra.PathOf("AddonPackages/Carl.New.1.var"), vam.PathOf("AddonPackages/Carl.New.1.var"));
-                string output = run.Result;
+                string output;
+                using (var host = new HostSession(vam.Root))
+                {
+                    output = host.Send("find Saves/scene .*\\.json$");
+                    File.Copy(extra.PathOf("AddonPackages/Carl.New.1.var"), vam.PathOf("AddonPackages/Carl.New.1.var"));
+                    output += host.Send("refresh", "find Saves/scene .*\\.json$") + host.Quit();
+                }
                 Assert.Contains("3 file(s): ", output);
                 Assert.Contains("4 file(s): Alice.Outfits.1:/Saves/scene/alice.json, Bob.Looks.2:/Saves/scene/bob.json, Bob.Looks.2:/Saves/scene/sub/bob2.json, Carl.New.1:/Saves/scene/carl.json; 3 package folder(s)", output);
                 Assert.Contains("2 build(s)", output);

@@ -73,27 +73,53 @@ namespace Taltedex.Tests
 
     public static class HostRun
     {
-        /// <summary>examples/VamHost, built beside these tests, run as the program it is.</summary>
+        /// <summary>The host on this folder with these commands (quit is added); returns all it printed.</summary>
         public static string Run(string vamFolder, params string[] commands)
         {
+            using (var host = new HostSession(vamFolder)) return host.Send(commands) + host.Quit();
+        }
+    }
+
+    /// <summary>examples/VamHost, built beside these tests, run as the program it is; commands sent in steps.</summary>
+    public sealed class HostSession : IDisposable
+    {
+        private readonly Process _p;
+        private readonly System.Threading.Tasks.Task<string> _err;
+
+        public HostSession(string vamFolder)
+        {
             var bin = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
-            string config = bin.Parent.Name, tfm = bin.Name;
             string repo = bin.Parent.Parent.Parent.Parent.Parent.FullName;
-            string dll = Path.Combine(repo, "examples", "VamHost", "bin", config, tfm, "VamHost.dll");
-            var psi = new ProcessStartInfo("dotnet", "\"" + dll + "\" \"" + vamFolder + "\"")
+            string dll = Path.Combine(repo, "examples", "VamHost", "bin", bin.Parent.Name, bin.Name, "VamHost.dll");
+            _p = Process.Start(new ProcessStartInfo("dotnet", "\"" + dll + "\" \"" + vamFolder + "\"")
             {
                 RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false,
-            };
-            using (var p = Process.Start(psi))
-            {
-                var err = p.StandardError.ReadToEndAsync();
-                var output = p.StandardOutput.ReadToEndAsync();
-                foreach (var c in commands) p.StandardInput.WriteLine(c);
-                p.StandardInput.WriteLine("quit");
-                p.StandardInput.Close();
-                if (!p.WaitForExit(120000)) { p.Kill(); throw new TimeoutException("host did not quit:\n" + output.Result); }
-                return output.Result + err.Result;
-            }
+            });
+            _err = _p.StandardError.ReadToEndAsync();
         }
+
+        /// <summary>Runs the commands and returns what the host printed from boot (first call) or the last step on.</summary>
+        public string Send(params string[] commands)
+        {
+            foreach (var c in commands) _p.StandardInput.WriteLine(c);
+            _p.StandardInput.WriteLine("frames 0");
+            _p.StandardInput.Flush();
+            var sb = new StringBuilder();
+            string line;
+            while ((line = _p.StandardOutput.ReadLine()) != null && line != "> frames 0") sb.Append(line).Append('\n');
+            return sb.ToString();
+        }
+
+        /// <summary>quit, then the rest of what the host printed, stderr included.</summary>
+        public string Quit()
+        {
+            _p.StandardInput.WriteLine("quit");
+            _p.StandardInput.Close();
+            var rest = _p.StandardOutput.ReadToEndAsync();
+            if (!_p.WaitForExit(120000)) { _p.Kill(); throw new TimeoutException("host did not quit"); }
+            return rest.Result + _err.Result;
+        }
+
+        public void Dispose() { if (!_p.HasExited) _p.Kill(); _p.Dispose(); }
     }
 }

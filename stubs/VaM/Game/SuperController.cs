@@ -59,7 +59,7 @@ public partial class SuperController : MonoBehaviour
 
     public void Load(string saveName)
     {
-        string text = FileManager.ReadAllText(saveName);
+        string text = FileManager.FileExists(saveName) ? FileManager.ReadAllText(saveName) : null;
         loadJson = string.IsNullOrEmpty(text) ? null : JSON.Parse(text);
         if (loadJson == null)
         {
