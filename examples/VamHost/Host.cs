@@ -80,6 +80,11 @@ namespace VamHost
                 case "find": { var a = arg.Split(' '); var found = new List<FileEntry>(); FileManager.FindAllFilesRegex(a[0], a[1], found);
                     Say(found.Count + " file(s): " + string.Join(", ", found.Select(f => f.Uid)) + "; " + FileManager.FindVarDirectories(a[0], true).Count + " package folder(s)"); break; }
                 case "refresh": FileManager.Refresh(); break;
+                case "morph": { var a = arg.Split(new[] { ' ' }, 2); var m = Geometry(a[0]).morphsControlUI.GetMorphByDisplayName(a[1]);
+                    Say(m == null ? "no morph " + a[1] : a[1] + " = " + m.uid + " (value " + m.morphValue + ", bank holds " + m.morphBank.morphs.Count + " morphs)"); break; }
+                case "param": { var a = arg.Split(new[] { ' ' }, 2); var p = Geometry(a[0]).GetFloatJSONParam(a[1]); Say(p == null ? "Atom does not have a param 'geometry/" + a[1] + "'" : a[1] + " = " + p.val); break; }
+                case "morphs": { var a = arg.Split(new[] { ' ' }, 3); var ui = Geometry(a[0]).morphsControlUI; ui.gameObject.SetActive(false); ui.gameObject.SetActive(true);
+                    ui.filter = a.Length > 2 ? a[2] : null; ui.SetCategoryFromString(a[1]); Frames(1); break; }
                 case "quit": Engine.Quit(); Say("bye"); return false;
                 default: Say("unknown command: " + cmd); break;
             }
@@ -97,6 +102,8 @@ namespace VamHost
                 Engine.Frame();
             }
         }
+
+        private static DAZCharacterSelector Geometry(string atom) { return (DAZCharacterSelector)SuperController.singleton.GetAtomByUid(atom).GetStorableByID("geometry"); }
 
         private static void Say(string text) { Console.Out.WriteLine("> " + text); }
     }

@@ -1,6 +1,6 @@
 // Stand-in for VaM's DAZCharacterSelector (a person's "geometry" storable): the selected character,
 // the clothing and hair items by uid, the morph panels and the registered morph params. Catalog
-// scanning (SyncCustomItems) and morph restore are other areas' files.
+// scanning (SyncCustomItems) and the morph side (DAZCharacterSelector.Morphs.cs) are other areas' files.
 using System.Collections.Generic;
 using SimpleJSON;
 using UnityEngine;
@@ -88,6 +88,7 @@ public partial class DAZCharacterSelector : JSONStorable
     {
         base.RestoreFromJSON(jc, restorePhysical, restoreAppearance, presetAtoms, setMissingToDefault);
         if (!restoreAppearance) return;
+        RestoreMorphs(jc);
         RestoreItems(jc["clothing"] as JSONArray, false);
         RestoreItems(jc["hair"] as JSONArray, true);
     }

@@ -1,6 +1,6 @@
 // Stand-in for VaM's DAZMorphBank and DAZMorphSubBank (a person's morphs, indexed by name, uid and display
-// name): lookups on the indexes and the add that registers a morph; the mass loading from the
-// bank's autoImportFolder is another area's file.
+// name): lookups on the indexes (a demand-loaded morph is activated when looked up) and the add that
+// registers a morph; the loading from the bank's autoImportFolder is DAZMorphBank.Loading.cs.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -21,38 +21,32 @@ public partial class DAZMorphBank : MonoBehaviour
     public DAZMorph GetMorph(string morphName)
     {
         DAZMorph m;
-        return morphName != null && _morphsByName.TryGetValue(morphName, out m) ? m : null;
+        return morphName != null && _morphsByName.TryGetValue(morphName, out m) ? DemandActivateMorph(m) : null;
     }
 
     public DAZMorph GetMorphByUid(string uid)
     {
         DAZMorph m;
-        return uid != null && _morphsByUid.TryGetValue(uid, out m) ? m : null;
+        return uid != null && _morphsByUid.TryGetValue(uid, out m) ? DemandActivateMorph(m) : null;
     }
 
     public DAZMorph GetMorphByDisplayName(string morphDisplayName)
     {
         DAZMorph m;
-        return morphDisplayName != null && _morphsByDisplayName.TryGetValue(morphDisplayName, out m) ? m : null;
+        return morphDisplayName != null && _morphsByDisplayName.TryGetValue(morphDisplayName, out m) ? DemandActivateMorph(m) : null;
     }
 
-    // Checks the morph and hands it to its region's sub bank; the caller registers it in the bank.
+    // Checks the morph and hands it to its group's sub bank, loading the base morphs its formulas drive;
+    // the caller registers it in the bank.
     public bool AddMorphUsingSubBanks(DAZMorph dm)
     {
         if (dm == null || dm.numDeltas <= 0 && !dm.hasMorphValueFormulas || dm.min > dm.max) return false;
         dm.morphBank = this;
+        dm.morphSubBank = SubBank(dm.group);
         dm.Init();
+        for (int i = 0; dm.formulas != null && i < dm.formulas.Count; i++)
+            if (dm.formulas[i]["targetType"]?.Value == "MorphValue") GetMorph(dm.formulas[i]["target"]?.Value);
         return true;
-    }
-
-    public bool RefreshPackageMorphs()
-    {
-        return false;
-    }
-
-    public bool RefreshRuntimeMorphs()
-    {
-        return false;
     }
 }
 

@@ -1,5 +1,6 @@
 // Stand-in for VaM's GenerateDAZMorphsControlUI (a person's morphs panel): its banks, filters and
-// category, the filtered morphs laid out one control each, and zero/default of the shown morphs.
+// category (refreshed in the next frame when a filter changes), the filtered morphs laid out one control
+// each, and zero/default of the shown morphs.
 using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
@@ -27,9 +28,28 @@ public partial class GenerateDAZMorphsControlUI : GenerateTabbedUI
     protected ShowType _showType;
     protected SecondaryShowType _secondaryShowType;
 
+    // The search field.
+    public string filter
+    {
+        get { return _lowerCaseFilter; }
+        set { _lowerCaseFilter = value == null ? null : value.ToLower(); _forceCategoryRefresh = true; }
+    }
+
+    protected void Awake()
+    {
+        if (onlyShowActiveToggle != null) onlyShowActiveToggle.onValueChanged.AddListener(on => { _onlyShowActive = on; _forceCategoryRefresh = true; });
+    }
+
     protected void OnEnable()
     {
         ResyncMorphs();
+    }
+
+    protected void Update()
+    {
+        if (!_forceCategoryRefresh) return;
+        _forceCategoryRefresh = false;
+        SetCategoryFromString(currentCategory ?? "All");
     }
 
     public DAZMorph GetMorphByDisplayName(string morphDisplayName)
@@ -57,7 +77,7 @@ public partial class GenerateDAZMorphsControlUI : GenerateTabbedUI
             categoryPopup.numPopupValues = morphCategories.Length;
             for (int i = 0; i < morphCategories.Length; i++) categoryPopup.setPopupValue(i, morphCategories[i]);
         }
-        SetCategoryFromString(currentCategory ?? "All");
+        _forceCategoryRefresh = true;
     }
 
     public void SetCategoryFromString(string val)

@@ -1,4 +1,5 @@
-// Stand-in for VaM's GenerateTabbedUI (a panel that lays out its controls in tabs of numElementsPerTab)
+// Stand-in for VaM's GenerateTabbedUI (a panel that lays out its controls in tabs of numElementsPerTab,
+// a tab's controls built when it is first shown)
 // and UIPopup (a drop-down list of values).
 using System.Collections.Generic;
 using UnityEngine;
@@ -33,7 +34,7 @@ public abstract partial class GenerateTabbedUI : MonoBehaviour
         {
             Transform tab = tabUIPrefab != null ? Instantiate(tabUIPrefab) : new GameObject("tab").transform;
             tab.SetParent(tabParent, false);
-            tab.gameObject.SetActive(tabs.Count == 0);
+            tab.gameObject.SetActive(false);
             tabs.Add(tab);
             if (tabButtonUIPrefab != null && tabButtonParent != null)
             {
@@ -47,18 +48,26 @@ public abstract partial class GenerateTabbedUI : MonoBehaviour
                 if (toggle != null) toggle.onValueChanged.AddListener(on => { if (on) GotoTab(tabNumber); });
             }
         }
-        Transform control = controlUIPrefab != null ? Instantiate(controlUIPrefab) : new GameObject("control").transform;
-        control.SetParent(tabs[tabs.Count - 1], false);
-        InstantiateControl(control, index);
     }
 
     protected void GenerateFinish()
     {
+        GotoTab(1);
     }
 
+    // A tab's controls are built the first time it is shown.
     public void GotoTab(int tabNumber)
     {
-        for (int i = 0; i < tabs.Count; i++) tabs[i].gameObject.SetActive(i == tabNumber - 1);
+        for (int i = 0; i < tabs.Count; i++)
+        {
+            tabs[i].gameObject.SetActive(i == tabNumber - 1);
+            for (int index = i * numElementsPerTab + tabs[i].childCount; i == tabNumber - 1 && index < Mathf.Min(numControls, (i + 1) * numElementsPerTab); index++)
+            {
+                Transform control = controlUIPrefab != null ? Instantiate(controlUIPrefab) : new GameObject("control").transform;
+                control.SetParent(tabs[i], false);
+                InstantiateControl(control, index);
+            }
+        }
     }
 
     protected abstract void InstantiateControl(Transform t, int index);
