@@ -15,7 +15,10 @@ public partial class Atom : MonoBehaviour
     {
         { "geometry", typeof(DAZCharacterSelector) },
         { "PluginManager", typeof(MVRPluginManager) },
+        { "control", typeof(FreeControllerV3) },
         { "textures", typeof(DAZCharacterTextureControl) },
+        { "AudioSource", typeof(AudioSourceControl) },
+        { "asset", typeof(CustomUnityAssetLoader) },
     };
 
     private readonly List<JSONStorable> _storables = new List<JSONStorable>();
