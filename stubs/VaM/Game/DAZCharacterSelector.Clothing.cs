@@ -40,6 +40,7 @@ public partial class DAZCharacterSelector
         SyncCustomItems(DAZDynamicItem.Gender.FEMALE, hairItems, "Custom/Hair/Female/", dynamicHairItemPrefab, femaleHairContainer);
         SyncCustomItems(DAZDynamicItem.Gender.MALE, hairItems, "Custom/Hair/Male/", dynamicHairItemPrefab, maleHairContainer);
         InitHairItems();
+        InitMorphs();
     }
 
     // One item per .vam file under searchPath (loose and in packages) that no existing item holds.

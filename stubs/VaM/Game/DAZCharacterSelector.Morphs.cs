@@ -8,7 +8,7 @@ using UnityEngine.UI;
 
 public partial class DAZCharacterSelector
 {
-    protected void Awake()
+    protected void InitMorphs()
     {
         morphsControlUI = MorphsPanel("female");
         morphsControlUIOtherGender = MorphsPanel("male");
@@ -42,42 +42,31 @@ public partial class DAZCharacterSelector
         }
     }
 
-    // The gender's bank and its panel (a canvas, hidden until opened), the panel's prefabs beside it.
+    // The gender's bank, and its panel as VaM lays it out: the Only Show Active toggle, the tab buttons and the tabs.
     private GenerateDAZMorphsControlUI MorphsPanel(string gender)
     {
-        var bank = Child(transform, gender + " morphs", false).gameObject.AddComponent<DAZMorphBank>();
+        GameObject bankObject = Child(transform, gender + "MorphBank");
+        bankObject.SetActive(false);
+        var bank = bankObject.AddComponent<DAZMorphBank>();
         bank.autoImportFolder = "Custom/Atom/Person/Morphs/" + gender;
-        bank.gameObject.SetActive(true);
+        bankObject.SetActive(true);
 
-        Transform panel = Child(transform, gender + " morphs panel", false);
-        panel.gameObject.AddComponent<Canvas>();
-        var ui = panel.gameObject.AddComponent<GenerateDAZMorphsControlUI>();
+        GameObject root = Child(transform, gender + "MorphsUI");
+        root.SetActive(false);
+        root.AddComponent<Canvas>();
+        Transform prefabs = Child(root.transform, "Prefabs").transform;
+        prefabs.gameObject.SetActive(false);
+        var ui = root.AddComponent<GenerateDAZMorphsControlUI>();
         ui.numElementsPerTab = 4;
         ui.morphBank1 = bank;
-        ui.categoryPopup = panel.gameObject.AddComponent<UIPopup>();
-        ui.onlyShowActiveToggle = Labelled(Child(panel, "Only Show Active", true)).gameObject.AddComponent<Toggle>();
-        ui.tabButtonParent = Child(panel, "tab buttons", true);
-        ui.tabParent = Child(panel, "tabs", true);
-
-        Transform prefabs = Child(transform, gender + " morphs prefabs", true);
-        ui.tabUIPrefab = Child(prefabs, "tab", true);
-        ui.controlUIPrefab = Labelled(Child(prefabs, "control", true));
-        ui.tabButtonUIPrefab = Labelled(Child(prefabs, "tab button", true));
-        ui.tabButtonUIPrefab.gameObject.AddComponent<Toggle>().group = ui.tabButtonParent.gameObject.AddComponent<ToggleGroup>();
+        ui.categoryPopup = root.AddComponent<UIPopup>();
+        ui.onlyShowActiveToggle = (Toggle)Labeled(root.transform, "OnlyShowActive", typeof(Toggle), 1).GetComponent(typeof(Toggle));
+        ui.onlyShowActiveToggle.GetComponentInChildren<Text>(true).text = "Only Show Active";
+        ui.tabButtonParent = Child(root.transform, "TabButtons").transform;
+        ui.tabParent = Child(root.transform, "Tabs").transform;
+        ui.tabButtonUIPrefab = Labeled(prefabs, "TabButton", typeof(Toggle), 1);
+        ui.tabUIPrefab = Child(prefabs, "Tab").transform;
+        ui.controlUIPrefab = Labeled(prefabs, "MorphSlider", typeof(Slider), 1);
         return ui;
-    }
-
-    private static Transform Child(Transform parent, string name, bool active)
-    {
-        var go = new GameObject(name);
-        go.SetActive(active);
-        go.transform.SetParent(parent, false);
-        return go.transform;
-    }
-
-    private static Transform Labelled(Transform t)
-    {
-        Child(t, "Text", true).gameObject.AddComponent<Text>().text = t.name;
-        return t;
     }
 }
