@@ -54,6 +54,7 @@ namespace Taltedex.Tests
                 Assert.Contains("[ok] SuperController.Start completed", screens[0]);
                 Assert.Contains("Scene Party", screens[1]);
                 Assert.Contains("Atoms 0 / 5", screens[1]);
+                Assert.DoesNotContain("VaM loading...", screens[1]);
                 foreach (var line in new[] { "Scene load completed", "Atoms 5 / 5", "Persons 2 / 2", "Objects 3 / 3", "Images 3 / 3", "Morphs 4 / 4", "Sounds 1 / 1", "Bundles 1 / 1" })
                     Assert.Contains(line, screens[2]);
                 Assert.Equal(string.Empty, screens[3]);
@@ -70,6 +71,33 @@ namespace Taltedex.Tests
                 Assert.Contains("[info] Manual detail panel visible", screens[0]);
                 Assert.Contains("[error] Error loading audio clip Custom/Sounds/missing.mp3", screens[0]);
                 Assert.Equal(string.Empty, screens[1]);
+            }
+        }
+
+        [Fact]
+        public void SceneOverlayHidesAfterMaxSeconds()
+        {
+            using (var vam = SceneFolder("Custom/Sounds/a.mp3"))
+            {
+                vam.Config("taltedex.ui", "General", "SceneOverlayMaxSeconds", "0.05");
+                var screens = Screens(vam.Run("load Saves/scene/Party.json", "frames 8", "screen"));
+                Assert.Equal(string.Empty, screens[0]);
+            }
+        }
+
+        [Fact]
+        public void BackgroundFallsBackToLegacyFolderThenNone()
+        {
+            using (var vam = SceneFolder("Custom/Sounds/a.mp3"))
+            {
+                vam.Bytes("vb-background/old.png", Png).File("vb-background/notes.txt", "not an image");
+                string output = vam.Run("load Saves/scene/Party.json", "frames 2");
+                Assert.Contains("falling back to old 'vb-background'", output);
+                Assert.Contains("Background: old.png", output);
+                Directory.Delete(vam.PathOf("vb-background"), true);
+                output = vam.Run("load Saves/scene/Party.json", "frames 2", "screen");
+                Assert.DoesNotContain("Background", output);
+                Assert.Contains("Scene Party", output);
             }
         }
 
