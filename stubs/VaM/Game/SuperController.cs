@@ -36,6 +36,9 @@ public partial class SuperController : MonoBehaviour
 
     protected void Start()
     {
+        // VaM opens its default scene at startup.
+        onStartScene = FileManager.FileExists(StartSceneFile);
+        if (onStartScene) Load(StartSceneFile);
     }
 
     protected void Update()
@@ -79,11 +82,13 @@ public partial class SuperController : MonoBehaviour
 
     protected void CheckResumeSimulation()
     {
+        waitResumeSimulationFlags.RemoveAll(f => f.Raised);
     }
 
     protected IEnumerator LoadCo(bool clearOnly, bool loadMerge)
     {
         isLoading = true;
+        ShowLoadingUI(true);
         if (!loadMerge)
         {
             foreach (Atom a in atoms) if (a != null) Destroy(a.gameObject);
@@ -130,6 +135,7 @@ public partial class SuperController : MonoBehaviour
         UpdateLoadingStatus("Post-Restore");
         yield return null;
         isLoading = false;
+        ShowLoadingUI(false);
         onStartScene = false;
         UpdateLoadingStatus("Load complete");
     }
