@@ -36,11 +36,6 @@ namespace UnityEngine
         public void Apply() { }
         public void Apply(bool updateMipmaps) { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
-        public void LoadRawTextureData(byte[] data) { }
-        public byte[] GetRawTextureData() { return new byte[width * height * 4]; }
-        public void SetPixels(Color[] colors) { }
-        public void Resize(int w, int h) { width = w; height = h; }
-        public bool Resize(int w, int h, TextureFormat f, bool hasMipMap) { width = w; height = h; format = f; return true; }
 
         internal static bool ImageSize(byte[] d, out int w, out int h)
         {
@@ -71,11 +66,6 @@ namespace UnityEngine
             }
             return false;
         }
-    }
-
-    public static class ImageConversion
-    {
-        public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable) { return tex.LoadImage(data, markNonReadable); }
     }
 
     public sealed class Sprite : Object
@@ -111,8 +101,6 @@ namespace UnityEngine
         public void SetInt(string name, int value) { _props[name] = value; }
         public void SetTexture(string name, Texture value) { _props[name] = value; }
         public Color GetColor(string name) { object v; return _props.TryGetValue(name, out v) ? (Color)v : color; }
-        public float GetFloat(string name) { object v; return _props.TryGetValue(name, out v) ? Convert.ToSingle(v) : 0f; }
-        public bool HasProperty(string name) { return _props.ContainsKey(name); }
     }
 
     public sealed class Mesh : Object
@@ -141,21 +129,9 @@ namespace UnityEngine
         public Material sharedMaterial { get { return material; } set { material = value; } }
         public Material[] materials { get; set; } = new Material[0];
         public Material[] sharedMaterials { get { return materials; } set { materials = value; } }
-        public Rendering.ShadowCastingMode shadowCastingMode { get; set; }
-        public bool receiveShadows { get; set; } = true;
     }
 
     public sealed class MeshRenderer : Renderer { }
-
-    public static class Graphics
-    {
-        /// <summary>The draws of the current frame, as (mesh, position, material).</summary>
-        public static readonly List<KeyValuePair<Mesh, KeyValuePair<Vector3, Material>>> Drawn = new List<KeyValuePair<Mesh, KeyValuePair<Vector3, Material>>>();
-        public static void DrawMesh(Mesh mesh, Vector3 position, Quaternion rotation, Material material, int layer)
-        {
-            Drawn.Add(new KeyValuePair<Mesh, KeyValuePair<Vector3, Material>>(mesh, new KeyValuePair<Vector3, Material>(position, material)));
-        }
-    }
 
     public static class Resources
     {
@@ -171,7 +147,6 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
     public enum CompareFunction { Disabled = 0, Never = 1, Less = 2, Equal = 3, LessEqual = 4, Greater = 5, NotEqual = 6, GreaterEqual = 7, Always = 8 }
     public enum BlendMode { Zero = 0, One = 1, SrcAlpha = 5, OneMinusSrcAlpha = 10 }
     public enum CullMode { Off = 0, Front = 1, Back = 2 }

@@ -26,9 +26,6 @@ namespace UnityEngine
         internal static readonly HashSet<KeyCode> Down = new HashSet<KeyCode>();
         public static bool GetKey(KeyCode key) { return Held.Contains(key); }
         public static bool GetKeyDown(KeyCode key) { return Down.Contains(key); }
-        public static bool GetKeyUp(KeyCode key) { return false; }
-        public static bool anyKeyDown { get { return Down.Count > 0; } }
-        public static Vector3 mousePosition { get { return Vector3.zero; } }
     }
 
     public static class Screen
@@ -42,21 +39,15 @@ namespace UnityEngine
     public static class Application
     {
         public static string dataPath { get; internal set; } = string.Empty;
-        public static string persistentDataPath { get { return dataPath; } }
         public static bool isPlaying { get { return true; } }
         public static string version { get { return "1.22.0.3"; } }
-        public static string unityVersion { get { return "2018.1.9f2"; } }
-        public static int targetFrameRate { get; set; } = -1;
         public static event LogCallback logMessageReceived;
-        public static event LogCallback logMessageReceivedThreaded;
         public static void Quit() { Engine.Quit(); }
 
         internal static void Publish(string condition, string stack, LogType type)
         {
             var h = logMessageReceived;
             if (h != null) h(condition, stack, type);
-            var t = logMessageReceivedThreaded;
-            if (t != null) t(condition, stack, type);
         }
     }
 
@@ -65,7 +56,6 @@ namespace UnityEngine
         public static void Log(object message) { Application.Publish(Str(message), string.Empty, LogType.Log); }
         public static void LogWarning(object message) { Application.Publish(Str(message), string.Empty, LogType.Warning); }
         public static void LogError(object message) { Application.Publish(Str(message), string.Empty, LogType.Error); }
-        public static void LogFormat(string format, params object[] args) { Log(string.Format(format, args)); }
         public static void LogException(Exception e)
         {
             Application.Publish(e.GetType().Name + ": " + e.Message, e.StackTrace ?? string.Empty, LogType.Exception);

@@ -29,7 +29,6 @@ namespace UnityEngine
         public static void Frame()
         {
             Time.frameCount++;
-            Graphics.Drawn.Clear();
             float now = Time.realtimeSinceStartup;
             Time.deltaTime = Time.frameCount == 1 ? 0.016f : now - Time.lastFrame;
             Time.lastFrame = now;
@@ -96,19 +95,8 @@ namespace UnityEngine
                     if (c is Behaviour b && !b.enabled) continue;
                     var canvas = c.GetComponentInParent<Canvas>();
                     if (canvas == null || !canvas.enabled) continue;
-                    if (Hidden(c.transform)) continue;
                     yield return c;
                 }
-        }
-
-        private static bool Hidden(Transform t)
-        {
-            for (; t != null; t = t.parent)
-            {
-                var g = t.gameObject.GetComponent<CanvasGroup>();
-                if (g != null && g.alpha <= 0f) return true;
-            }
-            return false;
         }
 
         private static List<GameObject> Roots()

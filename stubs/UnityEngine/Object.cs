@@ -172,7 +172,6 @@ namespace UnityEngine
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
         public Vector3 lossyScale { get { var s = parentRef == null ? Vector3.one : parentRef.lossyScale; return new Vector3(s.x * localScale.x, s.y * localScale.y, s.z * localScale.z); } }
-        public Vector3 localEulerAngles { get; set; }
 
         // World position: the parent's plus the local offset (no rotation or scale in the stand-in).
         public Vector3 position
@@ -181,7 +180,6 @@ namespace UnityEngine
             set { localPosition = parentRef == null ? value : value - parentRef.position; }
         }
         public Quaternion rotation { get { return localRotation; } set { localRotation = value; } }
-        public Vector3 eulerAngles { get { return localEulerAngles; } set { localEulerAngles = value; } }
 
         public Transform parent { get { return parentRef; } set { SetParent(value); } }
         public Transform root { get { var t = this; while (t.parentRef != null) t = t.parentRef; return t; } }
@@ -209,7 +207,6 @@ namespace UnityEngine
         public void SetAsFirstSibling() { SetSiblingIndex(0); }
         public void SetAsLastSibling() { SetSiblingIndex(int.MaxValue); }
 
-        public bool IsChildOf(Transform p) { for (var t = this; t != null; t = t.parentRef) if (t == p) return true; return false; }
 
         // Find("a/b"): a path of child names below this transform.
         public Transform Find(string path)
@@ -240,7 +237,6 @@ namespace UnityEngine
 
     public sealed class RectTransform : Transform
     {
-        public enum Axis { Horizontal = 0, Vertical = 1 }
         public Vector2 anchorMin { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 anchorMax { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
@@ -278,14 +274,6 @@ namespace UnityEngine
                 float h = ps.y * (anchorMax.y - anchorMin.y) + sizeDelta.y;
                 return new Rect(-pivot.x * w, -pivot.y * h, w, h);
             }
-        }
-
-        public void SetSizeWithCurrentAnchors(Axis axis, float size)
-        {
-            var p = parentRef as RectTransform;
-            var ps = p == null ? new Vector2(Screen.width, Screen.height) : p.rect.size;
-            if (axis == Axis.Horizontal) sizeDelta = new Vector2(size - ps.x * (anchorMax.x - anchorMin.x), sizeDelta.y);
-            else sizeDelta = new Vector2(sizeDelta.x, size - ps.y * (anchorMax.y - anchorMin.y));
         }
 
         internal override void TakeOver(Transform old) { base.TakeOver(old); }
