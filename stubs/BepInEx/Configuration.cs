@@ -47,7 +47,6 @@ namespace BepInEx.Configuration
         private T _value;
         internal ConfigEntry(ConfigFile file, ConfigDefinition definition, T defaultValue, ConfigDescription description)
             : base(file, definition, typeof(T), defaultValue, description) { _value = defaultValue; }
-        public event EventHandler SettingChanged;
         public T Value
         {
             get { return _value; }
@@ -56,7 +55,6 @@ namespace BepInEx.Configuration
                 if (Equals(_value, value)) return;
                 _value = value;
                 ConfigFile.Save();
-                var h = SettingChanged; if (h != null) h(this, EventArgs.Empty);
             }
         }
         public override object BoxedValue { get { return _value; } set { Value = (T)value; } }
@@ -128,8 +126,6 @@ namespace BepInEx.Configuration
             Save();
             return entry;
         }
-
-        public void Reload() { Read(); }
 
         private void Read()
         {

@@ -36,7 +36,6 @@ namespace BepInEx
         public static string GameRootPath { get { return Path.GetDirectoryName(Application.dataPath); } }
         public static string BepInExRootPath { get { return Path.Combine(GameRootPath, "BepInEx"); } }
         public static string ConfigPath { get { return Path.Combine(BepInExRootPath, "config"); } }
-        public static string PluginPath { get { return Path.Combine(BepInExRootPath, "plugins"); } }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
