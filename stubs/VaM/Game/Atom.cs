@@ -23,13 +23,6 @@ public partial class Atom : MonoBehaviour
 
     private readonly List<JSONStorable> _storables = new List<JSONStorable>();
 
-    public List<string> GetStorableIDs()
-    {
-        var ids = new List<string>();
-        foreach (JSONStorable s in _storables) ids.Add(s.storeId);
-        return ids;
-    }
-
     public JSONStorable GetStorableByID(string storeId)
     {
         foreach (JSONStorable s in _storables)

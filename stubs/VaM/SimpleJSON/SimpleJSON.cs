@@ -33,8 +33,6 @@ namespace SimpleJSON
             get { bool v; return bool.TryParse(Value, out v) ? v : !string.IsNullOrEmpty(Value); }
         }
 
-        public JSONArray AsArray { get { return this as JSONArray; } }
-        public JSONClass AsObject { get { return this as JSONClass; } }
 
         public static implicit operator JSONNode(string s) { return new JSONData(s); }
 
