@@ -43,7 +43,8 @@ namespace Taltedex.Tests
         {
             using (var vam = Catalog())
             {
-                string output = vam.Run("load Saves/scene/worn.json", "frames 10", "clothing Person", "screen", "wear Person nobody");
+                string output = vam.Run("load Saves/scene/worn.json", "frames 10", "clothing Person", "screen", "wear Person nobody",
+                                        "wear Person Custom/Clothing/Female/Alice/Boots/Boots.vam");
                 Assert.Single(Regex.Matches(output, "item materialized on demand: Alice.Outfits.2:/Custom/Clothing/Female/Alice/Top/Top.vam"));
                 Assert.Single(Regex.Matches(output, "item materialized on demand: " + Regex.Escape(Dress2)));
                 Assert.DoesNotContain("materialized on demand: " + Dress1, output);
@@ -52,7 +53,10 @@ namespace Taltedex.Tests
                 Assert.Contains("Show: Active\nboots\ndress\nscarf\nskirt\ntop\n1\nDress\nAlice\nTop\nAlice\n", Screen(output, 0));
                 Assert.Contains("item without index entry: nobody", output);
                 Assert.Contains("no item: nobody", output);
-                Assert.Contains("[LazyItems] 2 items materialized", output);
+                // By its backup id (its path inside the package), as a scene saved from a loose copy asks.
+                Assert.Contains("worn: Custom/Clothing/Female/Alice/Boots/Boots.vam", output);
+                Assert.DoesNotContain("NOT FOUND", output);
+                Assert.Contains("[LazyItems] 3 items materialized", output);
             }
         }
 
