@@ -120,7 +120,8 @@ namespace Taltedex.Tests
                 BuildStore(vam);
                 vam.Config("taltedex.optimization", "MorphStore.Panel", "MaxResults", "4");
                 string output = vam.Run("load Saves/scene/Two.json", "frames 10", "morphs Person All", "screen",
-                    "click Only Show Active", "screen", "click >", "screen", "morphs Person All", "screen");
+                    "click Only Show Active", "screen", "click >", "screen", "morphs Person All", "screen",
+                    "morphs Person All nose", "click Only Show Active", "screen");
                 string[] screens = output.Split("> --- screen ---");
                 // DefaultToActiveOnOpen: the scene's two morphs, no pager.
                 Assert.Contains("cat='All' active=True filter='' -> 2 laid out, window 1..1/1 pages", screens[0]);
@@ -132,6 +133,8 @@ namespace Taltedex.Tests
                 Assert.DoesNotContain("ArmUp.vmi", screens[1]);
                 Assert.Contains("materialized on demand: Alice.Morphs.1:/" + F + "Alice/ArmUp.vmi", screens[2]);
                 Assert.Equal("Only Show Active|1|Wide Hips|Big Nose", Lines(screens[4]));
+                // The search filter on the store rows.
+                Assert.Equal("Only Show Active|1|Big Nose|Nose Width", Lines(screens[5]));
             }
         }
 
