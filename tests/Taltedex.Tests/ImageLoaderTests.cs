@@ -33,7 +33,7 @@ namespace Taltedex.Tests
                 Assert.Contains("[ImageLoader] 0 images drained from cache (batch), 21 handed to the worker", first);
                 Assert.Contains("Could not decode image Custom/Images/bad.png", first);
 
-                string second = vam.Run("load Saves/scene/a.json", "frames 90");
+                string second = vam.Run("load Saves/scene/a.json", "frames 15");
                 Assert.Contains("[ImageLoader] 20 images drained from cache (batch), 1 handed to the worker", second);
             }
         }
