@@ -54,7 +54,8 @@ namespace Taltedex.UI
             if (atom != _target)
             {
                 _target = atom;
-                Info(string.Format(CultureInfo.InvariantCulture, "on {0} at ({1:0.##}, {2:0.##}, {3:0.##})", atom.uid, feet.x, feet.y, feet.z));
+                Vector3 at = _root.transform.position;
+                Info(string.Format(CultureInfo.InvariantCulture, "on {0} at ({1:0.##}, {2:0.##}, {3:0.##})", atom.uid, at.x, at.y, at.z));
             }
         }
 
