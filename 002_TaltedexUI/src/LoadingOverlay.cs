@@ -150,7 +150,7 @@ namespace Taltedex.UI
 
         public bool IsVisible { get { return _root != null && _root.activeSelf; } }
 
-        public bool HasImageWork { get { return _tracker.QueuedImageCount > _tracker.ProcessedImageCount; } }
+        public bool HasImageWork { get { return _imageQueue > 0 && _tracker.QueuedImageCount > _tracker.ProcessedImageCount; } }
 
         public void SetActive(bool visible)
         {

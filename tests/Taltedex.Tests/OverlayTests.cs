@@ -47,7 +47,9 @@ namespace Taltedex.Tests
             using (var vam = SceneFolder("Custom/Sounds/a.mp3"))
             {
                 vam.File("Saves/scene/MeshedVR/default.json", "{\"atoms\": [{\"id\": \"Light1\", \"type\": \"InvisibleLight\", \"storables\": []}]}");
-                var screens = Screens(vam.Run("screen", "frames 30", "load Saves/scene/Party.json", "screen", "frames 40", "screen", "frames 90", "screen"));
+                vam.File("Saves/scene/Lost.json", "{\"atoms\": [" + Person("Person", "missing") + "]}");
+                var screens = Screens(vam.Run("screen", "frames 30", "load Saves/scene/Party.json", "screen", "frames 40", "screen", "frames 90", "screen",
+                    "load Saves/scene/Lost.json", "frames 130", "screen"));
                 Assert.Contains("TALTEDEX · VaM startup", screens[0]);
                 Assert.Contains("[ok] Patched SuperController.LoadCo", screens[0]);
                 Assert.Contains("[ok] Initial FileManager.Refresh completed", screens[0]);
@@ -58,6 +60,7 @@ namespace Taltedex.Tests
                 foreach (var line in new[] { "Scene load completed", "Atoms 5 / 5", "Persons 2 / 2", "Objects 3 / 3", "Images 3 / 3", "Morphs 4 / 4", "Sounds 1 / 1", "Bundles 1 / 1" })
                     Assert.Contains(line, screens[2]);
                 Assert.Equal(string.Empty, screens[3]);
+                Assert.Equal(string.Empty, screens[4]);   // a missing image is never counted processed: the empty queue ends the image work
             }
         }
 
