@@ -51,6 +51,11 @@ namespace Taltedex.StoreBuilder
             {
                 foreach (string var in Directory.GetFiles(packages, "*.var", SearchOption.AllDirectories))
                 {
+                    if (File.Exists(var + ".disabled"))
+                    {
+                        Console.WriteLine("  skipped (disabled): " + var);
+                        continue;
+                    }
                     Group g = ReadPackage(var);
                     if (g != null) groups.Add(g);
                 }

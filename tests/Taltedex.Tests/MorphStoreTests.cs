@@ -63,7 +63,10 @@ namespace Taltedex.Tests
             {
                 vam.Var("Alice.Morphs.0", F + "Alice/Old.vmi", Vmi("Old", "Old Nose", "Face/Nose"));
                 vam.File("AddonPackages/Broken.var", "not a package");
-                Assert.Contains("9 morphs in 4 groups", BuildStore(vam));
+                vam.Var("Alice.Morphs.2", F + "Alice/New.vmi", Vmi("New", "New Nose", "Face/Nose")).File("AddonPackages/Alice.Morphs.2.var.disabled", "");
+                string output = BuildStore(vam);
+                Assert.Contains("9 morphs in 4 groups", output);   // the disabled Alice.Morphs.2 is not read, nor the latest
+                Assert.Contains("skipped (disabled)", output);
 
                 var store = new MorphStoreReader();
                 Assert.True(store.Load(vam.PathOf("taltedex-cache/morphstore.bin")));

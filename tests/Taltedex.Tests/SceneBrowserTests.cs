@@ -26,14 +26,14 @@ namespace Taltedex.Tests
         [Fact]
         public void PagesSearchesAndFiltersByCreatorThroughThePatchedBrowser()
         {
-            using (var vam = Library())
+            using (var vam = Library().File("Saves/scene/Loose4.json", Scene).File("Saves/scene/Loose4.json.hide", ""))
             {
                 string output = vam.Run("browse Saves/scene", "screen", "search alice", "screen", "search",
                     "browse Saves/scene 2", "page 2", "screen", "click Bob (2)", "screen");
                 Assert.Contains("[SceneBrowser] active.", output);
 
                 Assert.Contains("1-7 of 7", Screen(output, 0));
-                Assert.Contains("Local (3)", Screen(output, 0));
+                Assert.Contains("Local (3)", Screen(output, 0));   // the hidden Loose4.json is neither listed nor counted
                 Assert.Contains("1-2 of 2", Screen(output, 1));
                 Assert.DoesNotContain("BobA.json", Screen(output, 1));
                 Assert.Contains("3-4 of 7", Screen(output, 2));

@@ -290,6 +290,12 @@ namespace Taltedex.Optimization.SceneBrowser
             catch (System.Exception) { }
         }
 
+        /// <summary>Whether the browser shows this entry before any search or filter zone gate.</summary>
+        internal static bool Shows(uFileBrowser.FileBrowser fb, uFileBrowser.FileBrowser.FileAndDirInfo fd)
+        {
+            return Passes(fd, (bool)F_showHidden.GetValue(fb), (bool)F_onlyFav.GetValue(fb), (bool)F_onlyTpl.GetValue(fb), null, false);
+        }
+
         /// <summary>The filter predicate for one entry.</summary>
         private static bool Passes(
             uFileBrowser.FileBrowser.FileAndDirInfo fd,

@@ -55,7 +55,7 @@ namespace Taltedex.Optimization.SceneBrowser
             var counts = new SortedDictionary<string, int>(System.StringComparer.OrdinalIgnoreCase);
             foreach (uFileBrowser.FileBrowser.FileAndDirInfo fd in sorted)
             {
-                if (fd.FileEntry == null) continue;
+                if (fd.FileEntry == null || !FileBrowserBind.Shows(fb, fd)) continue;
                 string creator = CreatorOf(fd.FileEntry);
                 int n;
                 counts.TryGetValue(creator, out n);
