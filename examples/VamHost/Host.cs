@@ -64,8 +64,14 @@ namespace VamHost
             Frames(2);
         }
 
-        /// <summary>Runs one command; false once the host quits.</summary>
+        /// <summary>Runs one command; false once the host quits. A command naming no atom of the scene says so.</summary>
         public static bool Run(string line)
+        {
+            try { return Command(line); }
+            catch (NoAtomException e) { Say(e.Message); return true; }
+        }
+
+        private static bool Command(string line)
         {
             if (line.Length == 0 || line.StartsWith("#")) return true;
             int sp = line.IndexOf(' ');
@@ -82,7 +88,7 @@ namespace VamHost
                 case "type": foreach (var f in UnityEngine.Object.FindObjectsOfType<UnityEngine.UI.InputField>()) f.text = arg; Frames(1); break;
                 case "screen": Say("--- screen ---"); foreach (var t in Engine.ScreenText()) Console.Out.WriteLine(t); Say("--- end ---"); break;
                 case "plugins": MVRPluginManagerUI.Open(arg); Frames(1); break;
-                case "select": if (arg.Length == 0) SuperController.singleton.ClearSelection(); else SuperController.singleton.SelectController(SuperController.singleton.GetAtomByUid(arg).mainController); Frames(1); break;
+                case "select": if (arg.Length == 0) SuperController.singleton.ClearSelection(); else SuperController.singleton.SelectController(AtomOf(arg).mainController); Frames(1); break;
                 case "find": { var a = arg.Split(' '); var found = new List<FileEntry>(); FileManager.FindAllFilesRegex(a[0], a[1], found);
                     Say(found.Count + " file(s): " + string.Join(", ", found.Select(f => f.Uid)) + "; " + FileManager.FindVarDirectories(a[0], true).Count + " package folder(s)"); break; }
                 case "refresh": FileManager.Refresh(); break;
@@ -109,7 +115,18 @@ namespace VamHost
             if (_browser == null) { _browser = new GameObject("FileBrowser", typeof(Canvas)).AddComponent<uFileBrowser.FileBrowser>(); _browser.fileFormat = "json"; }
             return _browser;
         }
-        private static DAZCharacterSelector Person(string atom) { return (DAZCharacterSelector)SuperController.singleton.GetAtomByUid(atom).GetStorableByID("geometry"); }
+        private static DAZCharacterSelector Person(string atom) { return (DAZCharacterSelector)AtomOf(atom).GetStorableByID("geometry"); }
+
+        /// <summary>The scene's atom of that uid, once the scene has loaded (a loading scene's atoms are not made yet).</summary>
+        private static Atom AtomOf(string uid)
+        {
+            bool loading = SuperController.singleton.isLoading;
+            Atom atom = loading ? null : SuperController.singleton.GetAtomByUid(uid);
+            if (atom == null) throw new NoAtomException("No atom " + uid + (loading ? " yet: the scene is loading" : string.Empty));
+            return atom;
+        }
+
+        private sealed class NoAtomException : Exception { public NoAtomException(string message) : base(message) { } }
 
         /// <summary>N frames at VaM's pace (60 per second).</summary>
         private static void Frames(int n)

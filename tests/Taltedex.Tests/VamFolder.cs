@@ -6,7 +6,7 @@ using System.Text;
 
 namespace Taltedex.Tests
 {
-    /// <summary>A small VaM folder in the temp directory (layout: ../shared/VAM-FORMATS.md).</summary>
+    /// <summary>A small VaM folder in the temp directory, laid out as VaM lays out its own.</summary>
     public sealed class VamFolder : IDisposable
     {
         public readonly string Root = Path.Combine(Path.GetTempPath(), "taltedex-" + Guid.NewGuid().ToString("N").Substring(0, 8));

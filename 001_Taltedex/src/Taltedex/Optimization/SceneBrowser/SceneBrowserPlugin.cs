@@ -32,8 +32,6 @@ namespace Taltedex.Optimization.SceneBrowser
 
         public override void Enable(ManualLogSource log, GameObject host)
         {
-            Log.Init(log);
-
             if (!FileBrowserBind.Ready)
             {
                 log.LogError("[SceneBrowser] native member not found (FileBrowser changed?) — DISABLED.");
@@ -85,14 +83,5 @@ namespace Taltedex.Optimization.SceneBrowser
                 "[SceneBrowser] {0} list rebuild(s), {1} file button(s) created.",
                 FileBrowserBind.Rebuilds, FileBrowserBind.ButtonsCreated));
         }
-    }
-
-    internal static class Log
-    {
-        private static ManualLogSource _log;
-        public static void Init(ManualLogSource log) { _log = log; }
-        public static void Info(string msg) { if (_log != null) _log.LogInfo(msg); }
-        public static void Warn(string msg) { if (_log != null) _log.LogWarning(msg); }
-        public static void Error(string msg) { if (_log != null) _log.LogError(msg); }
     }
 }
