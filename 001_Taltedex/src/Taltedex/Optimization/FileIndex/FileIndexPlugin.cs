@@ -121,15 +121,16 @@ namespace Taltedex.Optimization.FileIndex
                 VarPathIndex.SelectionPurges, VarPathIndex.NotReady, VarPathIndex.Errors, VarPathIndex.DirsServed));
             if (VarPathIndex.Verify)
             {
+                long verified = VarPathIndex.FilesServed + VarPathIndex.DirsServed;
                 // Zéro requête vérifiée = INCONCLUSIF, pas validé.
                 string verdict = VarPathIndex.Divergences > 0
                     ? "NE PAS DESACTIVER Verify: the index diverges, see the DIVERGENCE lines above."
-                    : VarPathIndex.FilesServed + VarPathIndex.DirsServed == 0
+                    : verified == 0
                         ? "NOTHING VERIFIED: no request went through the index this session. This is NOT a pass — replay a session that browses folders."
-                        : "Index matches native over " + (VarPathIndex.FilesServed + VarPathIndex.DirsServed) + " verified request(s) — Verify can go back to false.";
+                        : "Index matches native over " + verified + " verified request(s) — Verify can go back to false.";
                 log.LogInfo(string.Format(
                     "[FileIndex] VERIFICATION: {0} divergence(s) over {1} verified request(s), {2} entries re-scanned natively. {3}",
-                    VarPathIndex.Divergences, VarPathIndex.FilesServed + VarPathIndex.DirsServed, VarPathIndex.ScannedEntriesNative, verdict));
+                    VarPathIndex.Divergences, verified, VarPathIndex.ScannedEntriesNative, verdict));
             }
         }
     }

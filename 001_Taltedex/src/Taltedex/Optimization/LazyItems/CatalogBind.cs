@@ -70,7 +70,6 @@ namespace Taltedex.Optimization.LazyItems {
 
         // Tuiles des entrées pas encore créées : un objet inerte qui ne porte que l'uid.
         private static readonly Dictionary<string, DAZDynamicItem> PlaceholderByUid = new Dictionary<string, DAZDynamicItem>();
-        private static readonly Dictionary<DAZDynamicItem, ItemIndex.Entry> Placeholders = new Dictionary<DAZDynamicItem, ItemIndex.Entry>();
 
         // =================================================================
         // TAGS ET OBJETS
@@ -231,7 +230,6 @@ namespace Taltedex.Optimization.LazyItems {
             p = hair ? (DAZDynamicItem)go.AddComponent<DAZHairGroup>() : go.AddComponent<DAZClothingItem>();
             p.uid = e.Uid;
             PlaceholderByUid[e.Uid] = p;
-            Placeholders[p] = e;
             return p;
         }
 
@@ -255,10 +253,10 @@ namespace Taltedex.Optimization.LazyItems {
         public static bool SetDynamicItemTogglePrefix(GenerateDAZDynamicSelectorUI __instance, ref DAZDynamicItem __0, bool __1) {
             if (!LazyItemsPlugin.BindUI || __0 == null) return true;
             try {
-                ItemIndex.Entry e;
-                if (!Placeholders.TryGetValue(__0, out e)) return true;
+                DAZDynamicItem p;
+                if (!PlaceholderByUid.TryGetValue(__0.uid, out p) || p != __0) return true;
                 if (!__1) return false;     // décocher un objet jamais créé : rien à retirer
-                DAZDynamicItem real = LazyItems.Resolve(__instance.characterSelector, e.Uid, __instance.isHair);
+                DAZDynamicItem real = LazyItems.Resolve(__instance.characterSelector, __0.uid, __instance.isHair);
                 if (real == null) return false;
                 __0 = real;
                 return true;
@@ -281,17 +279,8 @@ namespace Taltedex.Optimization.LazyItems {
                 Transform parent = ui.tabButtonParent;
                 if (parent == null) return;
                 PanelBind.RelabelTabs(parent, b.FirstPage);
-                PanelBind.DestroySentinels(parent);
-                if (b.TotalPages > b.WindowPages && ui.tabButtonUIPrefab != null) {
-                    bool hasPrev = b.FirstPage > 0;
-                    bool hasNext = b.FirstPage + b.WindowPages < b.TotalPages;
-                    Transform prev = PanelBind.MakePagerButton(parent, ui.tabButtonUIPrefab, "pager-prev", "<", hasPrev);
-                    prev.SetAsFirstSibling();
-                    PanelBind.WirePager(prev, () => Slide(ui, b, -1));
-                    Transform next = PanelBind.MakePagerButton(parent, ui.tabButtonUIPrefab, "pager-next", ">", hasNext);
-                    next.SetAsLastSibling();
-                    PanelBind.WirePager(next, () => Slide(ui, b, +1));
-                }
+                PanelBind.BuildPagerButtons(parent, ui.tabButtonUIPrefab, b.FirstPage, b.WindowPages, b.TotalPages,
+                    () => Slide(ui, b, -1), () => Slide(ui, b, +1));
                 if (b.PendingOpenTab != 0) {
                     int goTo = b.PendingOpenTab;
                     b.PendingOpenTab = 0;

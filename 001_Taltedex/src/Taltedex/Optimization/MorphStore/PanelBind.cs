@@ -518,24 +518,31 @@ namespace Taltedex.Optimization.MorphStore
 
         private static void BuildPagerButtons(GenerateDAZMorphsControlUI ui, Bound b, Transform parent)
         {
+            BuildPagerButtons(parent, ui.tabButtonUIPrefab, b.FirstPage, b.WindowPages, b.TotalPages,
+                () => OnPrev(ui, b), () => OnNext(ui, b));
+        }
+
+        // The < and > buttons around a window of tabs (the clothing/hair panel's pager too).
+        internal static void BuildPagerButtons(Transform parent, Transform prefab, int firstPage, int windowPages,
+                                               int totalPages, UnityAction onPrev, UnityAction onNext)
+        {
             DestroySentinels(parent);
-            if (b.TotalPages <= b.WindowPages) return; // everything fits one window
-            var prefab = ui.tabButtonUIPrefab;
+            if (totalPages <= windowPages) return; // everything fits one window
             if (prefab == null) return;
 
-            bool hasPrev = b.FirstPage > 0;
-            bool hasNext = b.FirstPage + b.WindowPages < b.TotalPages;
+            bool hasPrev = firstPage > 0;
+            bool hasNext = firstPage + windowPages < totalPages;
 
             var prev = MakePagerButton(parent, prefab, "pager-prev", "<", hasPrev);
             prev.SetAsFirstSibling();
-            WirePager(prev, () => OnPrev(ui, b));
+            WirePager(prev, onPrev);
 
             var next = MakePagerButton(parent, prefab, "pager-next", ">", hasNext);
             next.SetAsLastSibling();
-            WirePager(next, () => OnNext(ui, b));
+            WirePager(next, onNext);
         }
 
-        internal static Transform MakePagerButton(Transform parent, Transform prefab, string name,
+        private static Transform MakePagerButton(Transform parent, Transform prefab, string name,
                                                  string label, bool interactable)
         {
             var btn = UnityEngine.Object.Instantiate(prefab);
@@ -558,7 +565,7 @@ namespace Taltedex.Optimization.MorphStore
         }
 
         // Only the value-change to "on" is wired.
-        internal static void WirePager(Transform t, UnityAction action)
+        private static void WirePager(Transform t, UnityAction action)
         {
             var toggle = t.GetComponentInChildren<Toggle>(true);
             if (toggle == null) return;
@@ -567,7 +574,7 @@ namespace Taltedex.Optimization.MorphStore
         }
 
         // The pager is rebuilt on every rebind; drop the previous buttons first.
-        internal static void DestroySentinels(Transform parent)
+        private static void DestroySentinels(Transform parent)
         {
             for (int i = parent.childCount - 1; i >= 0; i--)
             {

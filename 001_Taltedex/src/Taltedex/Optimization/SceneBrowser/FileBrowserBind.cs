@@ -167,11 +167,14 @@ namespace Taltedex.Optimization.SceneBrowser
             var sorted = (System.Collections.IList)F_sorted.GetValue(fb);
             if (sorted == null) return false;
 
+            bool showHidden = (bool)F_showHidden.GetValue(fb);
+            bool onlyFav = (bool)F_onlyFav.GetValue(fb);
+            bool onlyTpl = (bool)F_onlyTpl.GetValue(fb);
             bool customActive = FilterZone.ActiveFor(fb);
             if (customActive)
             {
                 FilterZone.EnforceColumns(fb);
-                FilterZone.OnGridSynced(fb, sorted);
+                FilterZone.OnGridSynced(fb, sorted, showHidden, onlyFav, onlyTpl);
             }
 
             bool managed = fb.manageContentTransform;
@@ -193,9 +196,6 @@ namespace Taltedex.Optimization.SceneBrowser
             int page = (int)F_page.GetValue(fb);
             int startIndex = (page - 1) * limitX + 1;
             int endIndex = page * limitX;
-            bool showHidden = (bool)F_showHidden.GetValue(fb);
-            bool onlyFav = (bool)F_onlyFav.GetValue(fb);
-            bool onlyTpl = (bool)F_onlyTpl.GetValue(fb);
             string searchLower = (string)F_searchLower.GetValue(fb);
 
             int displayedCount = 0, row = 0, col = 0;
@@ -290,14 +290,8 @@ namespace Taltedex.Optimization.SceneBrowser
             catch (System.Exception) { }
         }
 
-        /// <summary>Whether the browser shows this entry before any search or filter zone gate.</summary>
-        internal static bool Shows(uFileBrowser.FileBrowser fb, uFileBrowser.FileBrowser.FileAndDirInfo fd)
-        {
-            return Passes(fd, (bool)F_showHidden.GetValue(fb), (bool)F_onlyFav.GetValue(fb), (bool)F_onlyTpl.GetValue(fb), null, false);
-        }
-
         /// <summary>The filter predicate for one entry.</summary>
-        private static bool Passes(
+        internal static bool Passes(
             uFileBrowser.FileBrowser.FileAndDirInfo fd,
             bool showHidden, bool onlyFav, bool onlyTpl, string searchLower, bool customActive)
         {

@@ -46,8 +46,8 @@ namespace Taltedex.Optimization.SceneBrowser
                 fb.columnCount = _columns;
         }
 
-        /// <summary>Rebuilds the toggles from the sorted entries after a new listing.</summary>
-        internal static void OnGridSynced(uFileBrowser.FileBrowser fb, IList sorted)
+        /// <summary>Rebuilds the toggles from the sorted entries after a new listing, counting those the browser shows.</summary>
+        internal static void OnGridSynced(uFileBrowser.FileBrowser fb, IList sorted, bool showHidden, bool onlyFav, bool onlyTpl)
         {
             if (!_needsRebuild || fb != _fb || _zone == null) return;
             _needsRebuild = false;
@@ -55,7 +55,7 @@ namespace Taltedex.Optimization.SceneBrowser
             var counts = new SortedDictionary<string, int>(System.StringComparer.OrdinalIgnoreCase);
             foreach (uFileBrowser.FileBrowser.FileAndDirInfo fd in sorted)
             {
-                if (fd.FileEntry == null || !FileBrowserBind.Shows(fb, fd)) continue;
+                if (fd.FileEntry == null || !FileBrowserBind.Passes(fd, showHidden, onlyFav, onlyTpl, null, false)) continue;
                 string creator = CreatorOf(fd.FileEntry);
                 int n;
                 counts.TryGetValue(creator, out n);
