@@ -54,7 +54,7 @@ namespace Taltedex.UI
         private string _startupStatus = string.Empty;
         private string _sceneStatus = string.Empty;
         private string _sceneName = string.Empty;
-        private string _waitReasons = string.Empty;
+        private List<AsyncFlag> _waitFlags;
         private float _startupProgress = -1f;
         private float _sceneProgress = -1f;
         private int _imageQueue;
@@ -186,14 +186,10 @@ namespace Taltedex.UI
         public void SyncStartupProgress(SuperController sc) { _startupProgress = Progress(sc); }
         public void SyncSceneProgress(SuperController sc) { _sceneProgress = Progress(sc); }
 
-        // What VaM's simulation is still held back by: its unraised wait flags.
+        // What VaM's simulation is still held back by: its wait flags, named when the scene text is built.
         public void SyncWaitReasons(SuperController sc)
         {
-            List<AsyncFlag> flags = sc != null && WaitFlagsField != null ? WaitFlagsField.GetValue(sc) as List<AsyncFlag> : null;
-            List<string> names = new List<string>();
-            if (flags != null)
-                foreach (AsyncFlag flag in flags) if (!flag.Raised) names.Add(flag.Name);
-            _waitReasons = string.Join(", ", names.ToArray());
+            _waitFlags = sc != null && WaitFlagsField != null ? WaitFlagsField.GetValue(sc) as List<AsyncFlag> : null;
         }
 
         public void SyncImageProgress(ImageLoaderThreaded loader)
@@ -216,7 +212,6 @@ namespace Taltedex.UI
             _sceneName = name ?? string.Empty;
             _sceneStatus = merge ? "Merging scene" : "Loading scene";
             _sceneProgress = -1f;
-            _waitReasons = string.Empty;
             PickBackground();
             _dirty = true;
         }
@@ -284,7 +279,10 @@ namespace Taltedex.UI
             Count(sb, "Sounds", t.LoadedSoundCount, t.SoundCount);
             Count(sb, "Bundles", t.LoadedBundleCount, t.BundleCount);
             if (_imageQueue > 0) sb.Append("\nImage queue " + _imageQueue);
-            if (_waitReasons.Length > 0) sb.Append("\nWaiting on " + _waitReasons);
+            List<string> waits = new List<string>();
+            if (_waitFlags != null)
+                foreach (AsyncFlag flag in _waitFlags) if (!flag.Raised) waits.Add(flag.Name);
+            if (waits.Count > 0) sb.Append("\nWaiting on " + string.Join(", ", waits.ToArray()));
             return sb.ToString();
         }
 
