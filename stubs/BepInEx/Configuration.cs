@@ -107,10 +107,6 @@ namespace BepInEx.Configuration
         {
             return Bind(new ConfigDefinition(section, key), defaultValue, new ConfigDescription(description));
         }
-        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription)
-        {
-            return Bind(new ConfigDefinition(section, key), defaultValue, configDescription);
-        }
         public ConfigEntry<T> Bind<T>(ConfigDefinition definition, T defaultValue, ConfigDescription configDescription)
         {
             ConfigEntryBase existing;
@@ -137,16 +133,7 @@ namespace BepInEx.Configuration
                 if (line.StartsWith("[") && line.EndsWith("]")) { section = line.Substring(1, line.Length - 2); continue; }
                 int eq = line.IndexOf('=');
                 if (eq <= 0) continue;
-                var def = new ConfigDefinition(section, line.Substring(0, eq).Trim());
-                string value = line.Substring(eq + 1).Trim();
-                ConfigEntryBase entry;
-                if (_entries.TryGetValue(def, out entry))
-                {
-                    try { entry.GetType().GetMethod("Load", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
-                            .Invoke(entry, new[] { Parse(value, entry.SettingType) }); }
-                    catch (Exception) { }
-                }
-                else _orphans[def] = value;
+                _orphans[new ConfigDefinition(section, line.Substring(0, eq).Trim())] = line.Substring(eq + 1).Trim();
             }
         }
 

@@ -33,9 +33,6 @@ namespace UnityEngine
             width = w; height = h;
             return true;
         }
-        public void Apply() { }
-        public void Apply(bool updateMipmaps) { }
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
 
         internal static bool ImageSize(byte[] d, out int w, out int h)
         {

@@ -15,17 +15,14 @@ namespace UnityEngine
         public static float time { get; internal set; }
         public static float unscaledTime { get { return time; } }
         public static float deltaTime { get; internal set; }
-        public static float unscaledDeltaTime { get { return deltaTime; } }
-        public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
     }
 
     public static class Input
     {
         internal static readonly HashSet<KeyCode> Held = new HashSet<KeyCode>();
-        internal static readonly HashSet<KeyCode> Down = new HashSet<KeyCode>();
         public static bool GetKey(KeyCode key) { return Held.Contains(key); }
-        public static bool GetKeyDown(KeyCode key) { return Down.Contains(key); }
+        public static bool GetKeyDown(KeyCode key) { return Held.Contains(key); }
     }
 
     public static class Screen
@@ -39,7 +36,6 @@ namespace UnityEngine
     public static class Application
     {
         public static string dataPath { get; internal set; } = string.Empty;
-        public static bool isPlaying { get { return true; } }
         public static string version { get { return "1.22.0.3"; } }
         public static event LogCallback logMessageReceived;
         public static void Quit() { Engine.Quit(); }

@@ -14,7 +14,7 @@ namespace UnityEngine
     {
         private static readonly List<GameObject> All = new List<GameObject>();
         private static readonly List<Object> PendingDestroy = new List<Object>();
-        private static readonly Dictionary<string, MethodInfo> Methods = new Dictionary<string, MethodInfo>();
+        private static readonly Dictionary<(Type, string), MethodInfo> Methods = new Dictionary<(Type, string), MethodInfo>();
         private static readonly List<KeyCode> Pressed = new List<KeyCode>();
 
         public static void Init(string vamFolder)
@@ -33,7 +33,7 @@ namespace UnityEngine
             Time.deltaTime = Time.frameCount == 1 ? 0.016f : now - Time.lastFrame;
             Time.lastFrame = now;
             Time.time = now;
-            foreach (var k in Pressed) { Input.Held.Add(k); Input.Down.Add(k); }
+            foreach (var k in Pressed) Input.Held.Add(k);
             Pressed.Clear();
 
             var live = Behaviours();
@@ -50,7 +50,6 @@ namespace UnityEngine
             foreach (var b in live) if (b.isActiveAndEnabled) Call(b, "LateUpdate");
             FlushDestroy();
             Input.Held.Clear();
-            Input.Down.Clear();
         }
 
         /// <summary>OnApplicationQuit on every behaviour, then everything is destroyed.</summary>
@@ -139,7 +138,7 @@ namespace UnityEngine
         internal static void ComponentAdded(Component c) { if (c is Behaviour b) Sync(b); }
         internal static void EnabledChanged(Behaviour b) { Sync(b); }
 
-        internal static void ActivationChanged(GameObject go, bool wasActive)
+        internal static void ActivationChanged(GameObject go)
         {
             foreach (var c in Walk(go.transform, true)) if (c is Behaviour b) Sync(b);
         }
@@ -188,12 +187,12 @@ namespace UnityEngine
             foreach (var o in list) Destroy(o, true);
         }
 
-        internal static Object Instantiate(Object original, Transform parent)
+        internal static Object Instantiate(Object original)
         {
-            if (original is GameObject go) return CloneTree(go, parent);
+            if (original is GameObject go) return CloneTree(go);
             if (original is Component c)
             {
-                var clone = CloneTree(c.gameObject, parent);
+                var clone = CloneTree(c.gameObject);
                 return clone.components[c.gameObject.components.IndexOf(c)];
             }
             var copy = (Object)Clone(original);
@@ -201,12 +200,11 @@ namespace UnityEngine
             return copy;
         }
 
-        private static GameObject CloneTree(GameObject original, Transform parent)
+        private static GameObject CloneTree(GameObject original)
         {
             var map = new Dictionary<object, object>();
             var root = CloneObject(original, map);
             root.name = original.name + "(Clone)";
-            root.transform.SetParent(parent, false);
             foreach (var pair in map)
                 if (pair.Value is Component comp) Remap(comp, map);
             foreach (var c in Walk(root.transform, true)) if (c is Behaviour b) Sync(b);
@@ -221,7 +219,7 @@ namespace UnityEngine
             go.tag = original.tag;
             map[original] = go;
             if (original.transform is RectTransform) go.AddComponent(typeof(RectTransform));
-            CopyFields(original.transform, go.transform, typeof(Transform));
+            CopyFields(original.transform, go.transform);
             map[original.transform] = go.transform;
             foreach (var c in original.components)
             {
@@ -240,7 +238,7 @@ namespace UnityEngine
         }
 
         // Copies the transform's own values (position, anchors...), not its place in the hierarchy.
-        private static void CopyFields(Transform from, Transform to, Type stop)
+        private static void CopyFields(Transform from, Transform to)
         {
             for (var t = from.GetType(); t != null && t != typeof(Component); t = t.BaseType)
                 foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
@@ -271,7 +269,7 @@ namespace UnityEngine
 
         private static void Call(Behaviour b, string method)
         {
-            string key = b.GetType().FullName + "." + method;
+            var key = (b.GetType(), method);
             MethodInfo m;
             if (!Methods.TryGetValue(key, out m))
             {

@@ -23,13 +23,11 @@ namespace UnityEngine
 
         public Coroutine StartCoroutine(IEnumerator routine)
         {
-            var co = new Coroutine(this, routine);
+            var co = new Coroutine(routine);
             coroutines.Add(co);
             co.Step();              // Unity runs a coroutine up to its first yield at once
             return co;
         }
-        public void StopCoroutine(Coroutine routine) { if (routine != null) routine.done = true; }
-        public void StopCoroutine(IEnumerator routine) { foreach (var c in coroutines) if (c.Holds(routine)) c.done = true; }
         public void StopAllCoroutines() { foreach (var c in coroutines) c.done = true; }
     }
 
@@ -39,22 +37,16 @@ namespace UnityEngine
         internal readonly float seconds;
         public WaitForSeconds(float seconds) { this.seconds = seconds; }
     }
-    public class AsyncOperation : YieldInstruction
-    {
-        public bool isDone { get { return true; } }
-        public float progress { get { return 1f; } }
-    }
+    public class AsyncOperation : YieldInstruction { }
 
     public sealed class Coroutine : YieldInstruction
     {
-        private readonly MonoBehaviour _owner;
         private readonly Stack<IEnumerator> _stack = new Stack<IEnumerator>();
         private float _waitUntil = -1f;
         private Coroutine _waitFor;
         internal bool done;
 
-        internal Coroutine(MonoBehaviour owner, IEnumerator routine) { _owner = owner; _stack.Push(routine); }
-        internal bool Holds(IEnumerator r) { return _stack.Contains(r); }
+        internal Coroutine(IEnumerator routine) { _stack.Push(routine); }
 
         // One step: resumes the innermost routine unless it waits on time or on another coroutine.
         internal void Step()

@@ -1,9 +1,7 @@
 // Stand-in for Unity's scene objects (Object, GameObject, Component, Transform, RectTransform):
 // a plain in-memory hierarchy; the life cycle is driven by Engine (Engine.cs).
 using System;
-using System.Collections;
 using System.Collections.Generic;
-using System.Reflection;
 
 namespace UnityEngine
 {
@@ -33,24 +31,16 @@ namespace UnityEngine
         public override string ToString() { return name + " (" + GetType().Name + ")"; }
 
         public static void Destroy(Object obj) { Engine.Destroy(obj, false); }
-        public static void Destroy(Object obj, float t) { Engine.Destroy(obj, false); }
-        public static void DestroyImmediate(Object obj) { Engine.Destroy(obj, true); }
         public static void DontDestroyOnLoad(Object target) { }
 
-        public static T Instantiate<T>(T original) where T : Object { return (T)Engine.Instantiate(original, null); }
-        public static T Instantiate<T>(T original, Transform parent) where T : Object { return (T)Engine.Instantiate(original, parent); }
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object { return (T)Engine.Instantiate(original, parent); }
-        public static Object Instantiate(Object original) { return Engine.Instantiate(original, null); }
+        public static T Instantiate<T>(T original) where T : Object { return (T)Engine.Instantiate(original); }
 
-        public static T FindObjectOfType<T>() where T : Object { return (T)FindObjectOfType(typeof(T)); }
-        public static Object FindObjectOfType(Type type) { foreach (var o in Engine.FindAll(type)) return o; return null; }
         public static T[] FindObjectsOfType<T>() where T : Object
         {
             var list = new List<T>();
             foreach (var o in Engine.FindAll(typeof(T))) list.Add((T)o);
             return list.ToArray();
         }
-        public static Object[] FindObjectsOfType(Type type) { return new List<Object>(Engine.FindAll(type)).ToArray(); }
     }
 
     public sealed class GameObject : Object
@@ -75,9 +65,8 @@ namespace UnityEngine
         public void SetActive(bool value)
         {
             if (activeSelfFlag == value) return;
-            bool was = activeInHierarchy;
             activeSelfFlag = value;
-            Engine.ActivationChanged(this, was);
+            Engine.ActivationChanged(this);
         }
 
         public T AddComponent<T>() where T : Component { return (T)AddComponent(typeof(T)); }
@@ -164,7 +153,7 @@ namespace UnityEngine
         public T GetComponentInParent<T>() { return gameObjectRef.GetComponentInParent<T>(); }
     }
 
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         internal Transform parentRef;
         internal readonly List<Transform> children = new List<Transform>();
@@ -179,7 +168,6 @@ namespace UnityEngine
             get { return parentRef == null ? localPosition : parentRef.position + localPosition; }
             set { localPosition = parentRef == null ? value : value - parentRef.position; }
         }
-        public Quaternion rotation { get { return localRotation; } set { localRotation = value; } }
 
         public Transform parent { get { return parentRef; } set { SetParent(value); } }
         public Transform root { get { var t = this; while (t.parentRef != null) t = t.parentRef; return t; } }
@@ -190,11 +178,10 @@ namespace UnityEngine
         public void SetParent(Transform p, bool worldPositionStays)
         {
             if (parentRef == p) return;
-            bool was = gameObject.activeInHierarchy;
             if (parentRef != null) parentRef.children.Remove(this);
             parentRef = p;
             if (p != null) p.children.Add(this);
-            Engine.ActivationChanged(gameObject, was);
+            Engine.ActivationChanged(gameObject);
         }
 
         public int GetSiblingIndex() { return parentRef == null ? 0 : parentRef.children.IndexOf(this); }
@@ -222,9 +209,7 @@ namespace UnityEngine
             return t;
         }
 
-        public IEnumerator GetEnumerator() { return new List<Transform>(children).GetEnumerator(); }
-
-        internal virtual void TakeOver(Transform old)
+        internal void TakeOver(Transform old)
         {
             gameObjectRef = old.gameObjectRef;
             parentRef = old.parentRef;
@@ -275,7 +260,5 @@ namespace UnityEngine
                 return new Rect(-pivot.x * w, -pivot.y * h, w, h);
             }
         }
-
-        internal override void TakeOver(Transform old) { base.TakeOver(old); }
     }
 }
