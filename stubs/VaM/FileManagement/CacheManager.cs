@@ -7,16 +7,9 @@ namespace MVR.FileManagement
     {
         public static bool CachingEnabled = true;
 
-        public static string GetCacheDir()
-        {
-            string dir = FileManager.FullPath("Cache");
-            Directory.CreateDirectory(dir);
-            return dir;
-        }
-
         public static string GetTextureCacheDir()
         {
-            string dir = Path.Combine(GetCacheDir(), "Textures");
+            string dir = Path.Combine(FileManager.FullPath("Cache"), "Textures");
             Directory.CreateDirectory(dir);
             return dir;
         }

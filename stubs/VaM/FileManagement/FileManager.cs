@@ -75,7 +75,10 @@ namespace MVR.FileManagement
                     newest[vp.GroupUid] = vp;
             }
             foreach (VarPackage vp in packagesByUid.Values)
-                vp.isNewestEnabledVersion = newest.ContainsValue(vp);
+            {
+                VarPackage cur;
+                vp.isNewestEnabledVersion = newest.TryGetValue(vp.GroupUid, out cur) && cur == vp;
+            }
             lastPackageRefreshTime = DateTime.Now;
         }
 

@@ -99,22 +99,36 @@ public partial class DAZCharacterSelector
     // The panel as VaM lays it out: the ShowType button, the tag toggles, the tab buttons and the tabs.
     private GenerateDAZDynamicSelectorUI Panel(string name, bool hair)
     {
-        GameObject root = Child(transform, name);
-        root.SetActive(false);
-        root.AddComponent<Canvas>();
-        Transform prefabs = Child(root.transform, "Prefabs").transform;
-        prefabs.gameObject.SetActive(false);
+        Transform prefabs;
+        GameObject root = PanelRoot(name, out prefabs);
         var ui = root.AddComponent<GenerateDAZDynamicSelectorUI>();
         ui.characterSelector = this;
         ui.isHair = hair;
         ui.showTypeButton = (Button)Labeled(root.transform, "ShowType", typeof(Button), 1).GetComponent(typeof(Button));
         ui.tagsParent = Child(root.transform, "Tags").transform;
-        ui.tabButtonParent = Child(root.transform, "TabButtons").transform;
-        ui.tabParent = Child(root.transform, "Tabs").transform;
+        Tabs(ui, prefabs, "ItemToggle", typeof(Toggle), 2);
+        return ui;
+    }
+
+    // A panel's root (inactive, on its own canvas) and its inactive Prefabs child.
+    private GameObject PanelRoot(string name, out Transform prefabs)
+    {
+        GameObject root = Child(transform, name);
+        root.SetActive(false);
+        root.AddComponent<Canvas>();
+        prefabs = Child(root.transform, "Prefabs").transform;
+        prefabs.gameObject.SetActive(false);
+        return root;
+    }
+
+    // The panel's tab buttons and tabs, then its tab button, tab and control prefabs.
+    private static void Tabs(GenerateTabbedUI ui, Transform prefabs, string control, Type selectable, int texts)
+    {
+        ui.tabButtonParent = Child(ui.transform, "TabButtons").transform;
+        ui.tabParent = Child(ui.transform, "Tabs").transform;
         ui.tabButtonUIPrefab = Labeled(prefabs, "TabButton", typeof(Toggle), 1);
         ui.tabUIPrefab = Child(prefabs, "Tab").transform;
-        ui.controlUIPrefab = Labeled(prefabs, "ItemToggle", typeof(Toggle), 2);
-        return ui;
+        ui.controlUIPrefab = Labeled(prefabs, control, selectable, texts);
     }
 
     private static Transform Labeled(Transform parent, string name, Type selectable, int texts)

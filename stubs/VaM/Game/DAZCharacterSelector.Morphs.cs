@@ -51,22 +51,15 @@ public partial class DAZCharacterSelector
         bank.autoImportFolder = "Custom/Atom/Person/Morphs/" + gender;
         bankObject.SetActive(true);
 
-        GameObject root = Child(transform, gender + "MorphsUI");
-        root.SetActive(false);
-        root.AddComponent<Canvas>();
-        Transform prefabs = Child(root.transform, "Prefabs").transform;
-        prefabs.gameObject.SetActive(false);
+        Transform prefabs;
+        GameObject root = PanelRoot(gender + "MorphsUI", out prefabs);
         var ui = root.AddComponent<GenerateDAZMorphsControlUI>();
         ui.numElementsPerTab = 4;
         ui.morphBank1 = bank;
         ui.categoryPopup = root.AddComponent<UIPopup>();
         ui.onlyShowActiveToggle = (Toggle)Labeled(root.transform, "OnlyShowActive", typeof(Toggle), 1).GetComponent(typeof(Toggle));
         ui.onlyShowActiveToggle.GetComponentInChildren<Text>(true).text = "Only Show Active";
-        ui.tabButtonParent = Child(root.transform, "TabButtons").transform;
-        ui.tabParent = Child(root.transform, "Tabs").transform;
-        ui.tabButtonUIPrefab = Labeled(prefabs, "TabButton", typeof(Toggle), 1);
-        ui.tabUIPrefab = Child(prefabs, "Tab").transform;
-        ui.controlUIPrefab = Labeled(prefabs, "MorphSlider", typeof(Slider), 1);
+        Tabs(ui, prefabs, "MorphSlider", typeof(Slider), 1);
         return ui;
     }
 }

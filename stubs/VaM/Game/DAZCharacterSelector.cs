@@ -40,16 +40,16 @@ public partial class DAZCharacterSelector : JSONStorable
 
     public bool SetActiveClothingItem(string itemId, bool active, bool fromRestore = false)
     {
-        DAZClothingItem item = GetClothingItem(itemId);
-        if (item == null) return false;
-        item.active = active;
-        item.gameObject.SetActive(active);
-        return true;
+        return SetActive(GetClothingItem(itemId), active);
     }
 
     public bool SetActiveHairItem(string itemId, bool active, bool fromRestore = false)
     {
-        DAZHairGroup item = GetHairItem(itemId);
+        return SetActive(GetHairItem(itemId), active);
+    }
+
+    private static bool SetActive(DAZDynamicItem item, bool active)
+    {
         if (item == null) return false;
         item.active = active;
         item.gameObject.SetActive(active);

@@ -20,8 +20,15 @@ public partial class DAZMorphBank
     {
         var found = new List<FileEntry>();
         FileManager.FindVarFilesRegex(autoImportFolder, @"\.vmi$", found);
+        var preloads = new Dictionary<VarPackage, bool>();
         bool added = false;
-        foreach (FileEntry fe in found) added |= LoadMorph(fe, !PreloadsMorphs(((VarFileEntry)fe).Package));
+        foreach (FileEntry fe in found)
+        {
+            VarPackage package = ((VarFileEntry)fe).Package;
+            bool preload;
+            if (!preloads.TryGetValue(package, out preload)) preloads[package] = preload = PreloadsMorphs(package);
+            added |= LoadMorph(fe, !preload);
+        }
         return added;
     }
 
@@ -67,8 +74,9 @@ public partial class DAZMorphBank
     private bool LoadMorph(FileEntry fe, bool demandLoaded)
     {
         string deltas = fe.Uid.Substring(0, fe.Uid.Length - 4) + ".vmb";
+        if (_morphsByUid.ContainsKey(fe.Uid) || !FileManager.FileExists(deltas)) return false;
         string text = FileManager.ReadAllText(fe);
-        if (_morphsByUid.ContainsKey(fe.Uid) || !FileManager.FileExists(deltas) || string.IsNullOrEmpty(text)) return false;
+        if (string.IsNullOrEmpty(text)) return false;
         var dm = new DAZMorph();
         dm.morphBank = this;
         dm.LoadMetaFromJSON(JSON.Parse(text));

@@ -77,7 +77,8 @@ public class MVRPluginManager : JSONStorable
         if (mvrp.pluginUI != null) mvrp.pluginUI.GetComponent<Text>().text = mvrp.uid + "  " + mvrp.pluginURLJSON.val;
         string url = mvrp.pluginURLJSON.val;
         if (string.IsNullOrEmpty(url)) return;
-        string source = FileManager.FileExists(url) ? FileManager.ReadAllText(url) : null;
+        FileEntry fe = FileManager.GetFileEntry(url);
+        string source = fe != null ? FileManager.ReadAllText(fe) : null;
         if (source == null)
         {
             Debug.LogError("Plugin file " + url + " not found");
@@ -184,14 +185,13 @@ public class JSONStorableUrl : JSONStorableParam
     // VaM's file choice (stand-in: the loose plugin files under Custom/Scripts, a click picks one).
     public void FileBrowse()
     {
-        string root = Path.GetDirectoryName(Application.dataPath);
-        string dir = Path.Combine(root, "Custom", "Scripts");
+        string dir = FileManager.FullPath("Custom/Scripts");
         if (!Directory.Exists(dir)) return;
         var canvas = new GameObject("File Browser");
         canvas.AddComponent<Canvas>();
         foreach (string file in Directory.GetFiles(dir, "*.cs", SearchOption.AllDirectories))
         {
-            string path = file.Substring(root.Length + 1).Replace('\\', '/');
+            string path = Path.Combine("Custom/Scripts", Path.GetRelativePath(dir, file)).Replace('\\', '/');
             var b = new GameObject(path);
             b.transform.SetParent(canvas.transform, false);
             b.AddComponent<Button>().onClick.AddListener(() => { Object.Destroy(canvas); val = path; });

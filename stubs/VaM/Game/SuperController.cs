@@ -59,7 +59,8 @@ public partial class SuperController : MonoBehaviour
 
     public void Load(string saveName)
     {
-        string text = FileManager.FileExists(saveName) ? FileManager.ReadAllText(saveName) : null;
+        FileEntry fe = FileManager.GetFileEntry(saveName);
+        string text = fe != null ? FileManager.ReadAllText(fe) : null;
         loadJson = string.IsNullOrEmpty(text) ? null : JSON.Parse(text);
         if (loadJson == null)
         {
