@@ -32,12 +32,6 @@ namespace Taltedex.Tests
                 .Config("taltedex.optimization", "LazyItems.Panel", "MaxResults", "2");
         }
 
-        private static string Screen(string output, int n)
-        {
-            var screens = Regex.Matches(output, @"> --- screen ---\n(.*?)> --- end ---", RegexOptions.Singleline);
-            return screens[n].Groups[1].Value.Replace("\r", "");
-        }
-
         [Fact]
         public void SceneItemsAreMadeOnDemandOnceThroughTheGetterAndTheDuplicateAnswersTheNewestVersion()
         {
@@ -50,7 +44,7 @@ namespace Taltedex.Tests
                 Assert.DoesNotContain("materialized on demand: " + Dress1, output);
                 Assert.Contains("2 clothing item(s), 0 hair item(s) made", output);
                 // DefaultToActiveOnOpen: the panel opens on the worn pieces.
-                Assert.Contains("Show: Active\nboots\ndress\nscarf\nskirt\ntop\n1\nDress\nAlice\nTop\nAlice\n", Screen(output, 0));
+                Assert.Contains("Show: Active\nboots\ndress\nscarf\nskirt\ntop\n1\nDress\nAlice\nTop\nAlice\n", VamFolder.Screens(output)[0]);
                 Assert.Contains("item without index entry: nobody", output);
                 Assert.Contains("no item: nobody", output);
                 // By its backup id (its path inside the package), as a scene saved from a loose copy asks.
@@ -79,11 +73,12 @@ namespace Taltedex.Tests
             {
                 string output = vam.Run("load Saves/scene/worn.json", "frames 10", "clothing Person", "click Show: Active", "screen",
                                         "click >", "screen", "click Scarf", "click Show: All", "screen");
+                var screens = VamFolder.Screens(output);
                 Assert.Contains("panel[clothing] show=All -> 2 laid out of 5, window 1..1/3 pages", output);
-                Assert.Contains("<\n1\n>\nBoots\nAlice\nDress\nAlice\n", Screen(output, 0));
-                Assert.Contains("<\n2\n>\nScarf\nAlice\nSkirt\nAlice\n", Screen(output, 1));
+                Assert.Contains("<\n1\n>\nBoots\nAlice\nDress\nAlice\n", screens[0]);
+                Assert.Contains("<\n2\n>\nScarf\nAlice\nSkirt\nAlice\n", screens[1]);
                 Assert.Contains("item materialized on demand: Custom/Clothing/Female/Bob/Scarf/Scarf.vam", output);
-                Assert.Contains("<\n1\n>\nDress\nAlice\nScarf\nAlice\n", Screen(output, 2));
+                Assert.Contains("<\n1\n>\nDress\nAlice\nScarf\nAlice\n", screens[2]);
                 Assert.Contains("[LazyItems] 3 items materialized", output);
             }
         }

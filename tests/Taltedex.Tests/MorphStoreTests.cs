@@ -43,9 +43,7 @@ namespace Taltedex.Tests
         /// <summary>store-builder, built beside these tests, run as the program it is.</summary>
         private static string BuildStore(VamFolder vam)
         {
-            var bin = new DirectoryInfo(System.AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
-            string repo = bin.Parent.Parent.Parent.Parent.Parent.FullName;
-            string dll = Path.Combine(repo, "001_Taltedex", "store-builder", "bin", bin.Parent.Name, bin.Name, "store-builder.dll");
+            string dll = HostSession.BuiltDll(Path.Combine("001_Taltedex", "store-builder"), "store-builder.dll");
             var psi = new ProcessStartInfo("dotnet", "\"" + dll + "\" \"" + vam.Root + "\"") { RedirectStandardOutput = true, UseShellExecute = false };
             using (var p = Process.Start(psi))
             {

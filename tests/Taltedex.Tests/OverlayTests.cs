@@ -1,6 +1,4 @@
-using System.Collections.Generic;
 using System.IO;
-using System.Text.RegularExpressions;
 using Xunit;
 
 namespace Taltedex.Tests
@@ -8,11 +6,7 @@ namespace Taltedex.Tests
     /// <summary>Taltedex UI's loading overlay, control panel and scene inspector, read from the host's screen.</summary>
     public class OverlayTests
     {
-        private static readonly byte[] Png =
-        {
-            0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 0, 0, 0, 13, 0x49, 0x48, 0x44, 0x52,
-            0, 0, 0, 4, 0, 0, 0, 4, 8, 2, 0, 0, 0, 0x26, 0x93, 0x09, 0x29
-        };
+        private static readonly byte[] Png = ImageLoaderTests.Png(4, 4);
 
         private static string Person(string id, string face)
         {
@@ -34,13 +28,6 @@ namespace Taltedex.Tests
             return vam;
         }
 
-        private static List<string> Screens(string output)
-        {
-            var screens = new List<string>();
-            foreach (Match m in Regex.Matches(output, @"--- screen ---\n(.*?)> --- end ---", RegexOptions.Singleline)) screens.Add(m.Groups[1].Value);
-            return screens;
-        }
-
         [Fact]
         public void StartupConsoleThenSceneLoadCountsToTotalsAndHides()
         {
@@ -48,7 +35,7 @@ namespace Taltedex.Tests
             {
                 vam.File("Saves/scene/MeshedVR/default.json", "{\"atoms\": [{\"id\": \"Light1\", \"type\": \"InvisibleLight\", \"storables\": []}]}");
                 vam.File("Saves/scene/Lost.json", "{\"atoms\": [" + Person("Person", "missing") + "]}");
-                var screens = Screens(vam.Run("screen", "frames 30", "load Saves/scene/Party.json", "screen", "frames 40", "screen", "frames 90", "screen",
+                var screens = VamFolder.Screens(vam.Run("screen", "frames 30", "load Saves/scene/Party.json", "screen", "frames 40", "screen", "frames 90", "screen",
                     "load Saves/scene/Lost.json", "frames 130", "screen"));
                 Assert.Contains("TALTEDEX · VaM startup", screens[0]);
                 Assert.Contains("[ok] Patched SuperController.LoadCo", screens[0]);
@@ -69,7 +56,7 @@ namespace Taltedex.Tests
         {
             using (var vam = SceneFolder("Custom/Sounds/missing.mp3"))
             {
-                var screens = Screens(vam.Run("load Saves/scene/Party.json", "frames 8", "key Q", "frames 12", "screen", "key LeftShift+Q", "frames 2", "screen"));
+                var screens = VamFolder.Screens(vam.Run("load Saves/scene/Party.json", "frames 8", "key Q", "frames 12", "screen", "key LeftShift+Q", "frames 2", "screen"));
                 Assert.Contains("[ok] VaM startup completed", screens[0]);
                 Assert.Contains("[info] Manual detail panel visible", screens[0]);
                 Assert.Contains("[error] Error loading audio clip Custom/Sounds/missing.mp3", screens[0]);
@@ -83,7 +70,7 @@ namespace Taltedex.Tests
             using (var vam = SceneFolder("Custom/Sounds/a.mp3"))
             {
                 vam.Config("taltedex.ui", "General", "SceneOverlayMaxSeconds", "0.05");
-                var screens = Screens(vam.Run("load Saves/scene/Party.json", "frames 8", "screen"));
+                var screens = VamFolder.Screens(vam.Run("load Saves/scene/Party.json", "frames 8", "screen"));
                 Assert.Equal(string.Empty, screens[0]);
             }
         }
@@ -109,7 +96,7 @@ namespace Taltedex.Tests
         {
             using (var vam = new VamFolder())
             {
-                var screens = Screens(vam.Run("key Q", "frames 12", "screen", "click PluginPanel/Enabled", "screen",
+                var screens = VamFolder.Screens(vam.Run("key Q", "frames 12", "screen", "click PluginPanel/Enabled", "screen",
                     "click PluginPanel/Enabled", "screen", "click PluginPanel/Enabled", "click Close", "screen"));
                 Assert.Contains("TALTEDEX CONTROL PANEL", screens[0]);
                 Assert.Contains("Taltedex UI 0.5.4", screens[0]);
@@ -133,7 +120,7 @@ namespace Taltedex.Tests
             {
                 vam.Config("taltedex.ui", "General", "SceneInspector", "true");
                 for (int i = 0; i < 10; i++) vam.File("Saves/scene/Empty" + i + ".json", "{\"atoms\": []}").File("Saves/scene/Beach" + i + ".json", "{}");
-                var screens = Screens(vam.Run("load Saves/scene/Party.json", "frames 90", "key Q", "frames 12", "screen",
+                var screens = VamFolder.Screens(vam.Run("load Saves/scene/Party.json", "frames 90", "key Q", "frames 12", "screen",
                     "type empty", "screen", "click Next", "screen", "click Empty9", "frames 12", "screen"));
                 Assert.Contains("ATOMS (5)", screens[0]);
                 Assert.Contains("LIGHTS (1)\n  Light1  InvisibleLight  on", screens[0]);

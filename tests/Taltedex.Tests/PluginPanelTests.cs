@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -24,18 +25,10 @@ namespace Taltedex.Tests
                     + "{\"id\": \"PluginManager\", \"plugins\": {\"plugin#0\": \"" + TimerUrl + "\", \"plugin#1\": \"" + GlowUrl + "\"}}]}]}");
         }
 
-        // The text lines of each `screen` in the host's output.
+        // The text lines of each `screen` in the host's output, trimmed (each line ends in '\n': the split's last entry is not a line).
         internal static List<List<string>> Screens(string output)
         {
-            var screens = new List<List<string>>();
-            List<string> current = null;
-            foreach (string line in output.Split('\n').Select(l => l.Trim()))
-            {
-                if (line == "> --- screen ---") screens.Add(current = new List<string>());
-                else if (line == "> --- end ---") current = null;
-                else if (current != null) current.Add(line);
-            }
-            return screens;
+            return VamFolder.Screens(output).Select(s => s.Split('\n', StringSplitOptions.TrimEntries).SkipLast(1).ToList()).ToList();
         }
 
         private static string After(List<string> lines, string line) { int i = lines.IndexOf(line); return i >= 0 && i + 1 < lines.Count ? lines[i + 1] : null; }

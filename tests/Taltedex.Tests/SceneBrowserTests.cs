@@ -1,4 +1,3 @@
-using System;
 using Xunit;
 
 namespace Taltedex.Tests
@@ -16,13 +15,6 @@ namespace Taltedex.Tests
                 .Var("Bob.Scenes.2", "Saves/scene/BobA.json", Scene, "Saves/scene/BobB.json", Scene);
         }
 
-        // The text shown by the n-th "screen" command of a run.
-        private static string Screen(string output, int n)
-        {
-            var blocks = output.Split("> --- screen ---");
-            return blocks[n + 1].Substring(0, blocks[n + 1].IndexOf("> --- end ---", StringComparison.Ordinal));
-        }
-
         [Fact]
         public void PagesSearchesAndFiltersByCreatorThroughThePatchedBrowser()
         {
@@ -30,17 +22,18 @@ namespace Taltedex.Tests
             {
                 string output = vam.Run("browse Saves/scene", "screen", "search alice", "screen", "search",
                     "browse Saves/scene 2", "page 2", "screen", "click Bob (2)", "screen");
+                var screens = VamFolder.Screens(output);
                 Assert.Contains("[SceneBrowser] active.", output);
 
-                Assert.Contains("1-7 of 7", Screen(output, 0));
-                Assert.Contains("Local (3)", Screen(output, 0));   // the hidden Loose4.json is neither listed nor counted
-                Assert.Contains("1-2 of 2", Screen(output, 1));
-                Assert.DoesNotContain("BobA.json", Screen(output, 1));
-                Assert.Contains("3-4 of 7", Screen(output, 2));
-                Assert.Contains("BobA.json", Screen(output, 2));
+                Assert.Contains("1-7 of 7", screens[0]);
+                Assert.Contains("Local (3)", screens[0]);   // the hidden Loose4.json is neither listed nor counted
+                Assert.Contains("1-2 of 2", screens[1]);
+                Assert.DoesNotContain("BobA.json", screens[1]);
+                Assert.Contains("3-4 of 7", screens[2]);
+                Assert.Contains("BobA.json", screens[2]);
 
                 // A creator toggled on: only theirs, back on page 1.
-                string filtered = Screen(output, 3);
+                string filtered = screens[3];
                 Assert.Contains("1-2 of 2", filtered);
                 Assert.Contains("BobB.json", filtered);
                 Assert.DoesNotContain("Loose1.json", filtered);
@@ -53,7 +46,7 @@ namespace Taltedex.Tests
             using (var vam = Library())
             {
                 string output = vam.Run("browse Saves/scene", "click Bob (2)", "browse Saves/person", "screen");
-                string person = Screen(output, 0);
+                string person = VamFolder.Screens(output)[0];
                 Assert.Contains("Alice (1)", person);
                 Assert.Contains("Local (1)", person);
                 Assert.DoesNotContain("Bob", person);

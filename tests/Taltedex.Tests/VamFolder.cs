@@ -1,8 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace Taltedex.Tests
 {
@@ -66,18 +68,20 @@ namespace Taltedex.Tests
         }
 
         /// <summary>Runs the host on this folder with these commands (quit is added) and returns all it printed.</summary>
-        public string Run(params string[] commands) { return HostRun.Run(Root, commands); }
+        public string Run(params string[] commands)
+        {
+            using (var host = new HostSession(Root)) return host.Send(commands) + host.Quit();
+        }
+
+        /// <summary>The text shown by each `screen` command in the host's output, in order.</summary>
+        public static List<string> Screens(string output)
+        {
+            var screens = new List<string>();
+            foreach (Match m in Regex.Matches(output, @"> --- screen ---\n(.*?)> --- end ---", RegexOptions.Singleline)) screens.Add(m.Groups[1].Value);
+            return screens;
+        }
 
         public void Dispose() { try { Directory.Delete(Root, true); } catch (IOException) { } }
-    }
-
-    public static class HostRun
-    {
-        /// <summary>The host on this folder with these commands (quit is added); returns all it printed.</summary>
-        public static string Run(string vamFolder, params string[] commands)
-        {
-            using (var host = new HostSession(vamFolder)) return host.Send(commands) + host.Quit();
-        }
     }
 
     /// <summary>examples/VamHost, built beside these tests, run as the program it is; commands sent in steps.</summary>
@@ -86,11 +90,17 @@ namespace Taltedex.Tests
         private readonly Process _p;
         private readonly System.Threading.Tasks.Task<string> _err;
 
-        public HostSession(string vamFolder)
+        /// <summary>The dll of a program of this repository (its project folder, then the dll's name), built beside these tests.</summary>
+        public static string BuiltDll(string project, string dll)
         {
             var bin = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
             string repo = bin.Parent.Parent.Parent.Parent.Parent.FullName;
-            string dll = Path.Combine(repo, "examples", "VamHost", "bin", bin.Parent.Name, bin.Name, "VamHost.dll");
+            return Path.Combine(repo, project, "bin", bin.Parent.Name, bin.Name, dll);
+        }
+
+        public HostSession(string vamFolder)
+        {
+            string dll = BuiltDll(Path.Combine("examples", "VamHost"), "VamHost.dll");
             _p = Process.Start(new ProcessStartInfo("dotnet", "\"" + dll + "\" \"" + vamFolder + "\"")
             {
                 RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false,
