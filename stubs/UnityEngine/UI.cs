@@ -1,4 +1,4 @@
-// Stand-in for Unity UI (UnityEngine.UI, Canvas, CanvasGroup, UnityEvent, EventSystem): components that
+// Stand-in for Unity UI (UnityEngine.UI, Canvas, UnityEvent, EventSystem): components that
 // hold their values and raise their events; the stand-in renderer (Engine.ScreenText) reads the texts.
 using System;
 using System.Collections.Generic;
