@@ -64,7 +64,7 @@ namespace VamHost
             Frames(2);
         }
 
-        /// <summary>Runs one command; false once the host quits. A command naming no atom of the scene says so.</summary>
+        /// <summary>Runs one command; false once the host quits. A command naming no atom of the scene (or no person) says so.</summary>
         public static bool Run(string line)
         {
             try { return Command(line); }
@@ -115,7 +115,7 @@ namespace VamHost
             if (_browser == null) { _browser = new GameObject("FileBrowser", typeof(Canvas)).AddComponent<uFileBrowser.FileBrowser>(); _browser.fileFormat = "json"; }
             return _browser;
         }
-        private static DAZCharacterSelector Person(string atom) { return (DAZCharacterSelector)AtomOf(atom).GetStorableByID("geometry"); }
+        private static DAZCharacterSelector Person(string atom) { return AtomOf(atom).GetStorableByID("geometry") as DAZCharacterSelector ?? throw new NoAtomException(atom + " is not a person"); }
 
         /// <summary>The scene's atom of that uid, once the scene has loaded (a loading scene's atoms are not made yet).</summary>
         private static Atom AtomOf(string uid)

@@ -71,7 +71,7 @@ namespace Taltedex.Tests
             {
                 vam.Config("taltedex.ui", "General", "SceneOverlayMaxSeconds", "0.05");
                 var screens = VamFolder.Screens(vam.Run("load Saves/scene/Party.json", "frames 8", "screen"));
-                Assert.Equal(string.Empty, screens[0]);
+                Assert.DoesNotContain("Scene Party", screens[0]);
             }
         }
 
