@@ -88,13 +88,16 @@ namespace Taltedex.Tests
             using (var vam = Folder())
             {
                 BuildStore(vam);
-                string output = vam.Run("load Saves/scene/Two.json", "frames 10", "morph Person Smile", "morph Person Nope");
+                vam.File(F + "Me/Brow.vmi", "{\"id\": ");   // malformed since the store was built
+                string output = vam.Run("load Saves/scene/Two.json", "frames 10", "morph Person Smile", "morph Person Nope", "morph Person Brow Up");
                 Assert.Contains("[MorphStore] store loaded — 8 morphs", output);
                 Assert.Contains("materialized on demand: " + NoseUid, output);
                 Assert.Contains("materialized on demand: Alice.Morphs.1:/" + F + "Alice/NoseWidth.vmi", output);
                 Assert.Contains("materialized on demand: " + HipsUid, output);
                 Assert.Contains("Smile = " + F + "Me/Smile.vmi (value 0, bank holds 4 morphs)", output);
                 Assert.Contains("no morph Nope", output);
+                Assert.Contains("materialization FAILED [json illisible] " + F + "Me/Brow.vmi", output);
+                Assert.Contains("no morph Brow Up", output);
                 Assert.Contains("[MorphStore] 4 morphs materialized, 1 misses", output);
             }
         }

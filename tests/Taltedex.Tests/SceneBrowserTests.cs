@@ -53,5 +53,19 @@ namespace Taltedex.Tests
                 Assert.Contains("1-2 of 2", person);
             }
         }
+
+        [Fact]
+        public void TheZoneGoingToAnotherBrowserGivesTheFirstItsViewBack()
+        {
+            var a = new UnityEngine.GameObject("A", typeof(UnityEngine.Canvas)).AddComponent<uFileBrowser.FileBrowser>();
+            var b = new UnityEngine.GameObject("B", typeof(UnityEngine.Canvas)).AddComponent<uFileBrowser.FileBrowser>();
+            System.Func<uFileBrowser.FileBrowser, float> left = fb => ((UnityEngine.RectTransform)fb.filesScrollRect.transform).offsetMin.x;
+            float start = left(a);
+            Taltedex.Optimization.SceneBrowser.FilterZone.ActiveFor(a);
+            Taltedex.Optimization.SceneBrowser.FilterZone.ActiveFor(b);
+            Taltedex.Optimization.SceneBrowser.FilterZone.ActiveFor(a);
+            Assert.Equal(start + 220f, left(a));   // shifted once, not twice
+            Assert.Equal(start, left(b));
+        }
     }
 }

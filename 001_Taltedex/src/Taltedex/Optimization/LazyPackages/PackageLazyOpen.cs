@@ -53,7 +53,7 @@ namespace Taltedex.Optimization.LazyPackages
         // ------------------------------------------------------------------
         public static bool SkipSyncJSONCachePrefix(VarPackage __instance)
         {
-            try { if (_fJsonCache != null) _fJsonCache.SetValue(__instance, null); JsonCachesTrimmed++; }
+            try { if (_fJsonCache != null) { _fJsonCache.SetValue(__instance, null); JsonCachesTrimmed++; } }
             catch (Exception ex) { Log.Error("SkipSyncJSONCachePrefix failed (field left as is): " + ex); }
             return false;
         }

@@ -49,6 +49,10 @@ namespace Taltedex.Optimization.MorphStore
             new Dictionary<string, DAZMorph>(StringComparer.Ordinal);
         private static readonly HashSet<string> FailedUids =
             new HashSet<string>(StringComparer.Ordinal);
+        // Disabled store entries already materialized, per bank, by uid: they stay out
+        // of the bank maps, so the cache-first lookups find them here.
+        private static readonly Dictionary<DAZMorphBank, Dictionary<string, DAZMorph>> Disabled =
+            new Dictionary<DAZMorphBank, Dictionary<string, DAZMorph>>();
 
         // Useful stats
         internal static long Materialized;
@@ -191,6 +195,12 @@ namespace Taltedex.Optimization.MorphStore
                 DemandActivate(bank, cached);
                 return cached;
             }
+            Dictionary<string, DAZMorph> disabled;
+            if (Disabled.TryGetValue(bank, out disabled) && disabled.TryGetValue(row.Uid, out cached))
+            {
+                Reused++;
+                return cached;
+            }
 
             return Materialize(bank, row, true);
         }
@@ -239,6 +249,11 @@ namespace Taltedex.Optimization.MorphStore
             {
                 return null;
             }
+            Dictionary<string, DAZMorph> disabled;
+            if (Disabled.TryGetValue(bank, out disabled) && disabled.TryGetValue(row.Uid, out native))
+            {
+                return native;
+            }
             return Materialize(bank, row, false);
         }
 
@@ -266,7 +281,15 @@ namespace Taltedex.Optimization.MorphStore
                 return null;
             }
 
-            JSONNode json = ReadMeta(fe);
+            JSONNode json;
+            try
+            {
+                json = ReadMeta(fe);
+            }
+            catch (Exception)
+            {
+                json = null; // unreadable or malformed: no JSON readable either
+            }
             if (json == null)
             {
                 FailNoJson++;
@@ -398,9 +421,16 @@ namespace Taltedex.Optimization.MorphStore
             }
 
             // A disabled store entry is constructed (base morphs instantiated)
-            // but NEVER enters the active lists nor the bank maps.
+            // but NEVER enters the active lists nor the bank maps: Disabled keeps it.
             if (dm.disable)
             {
+                Dictionary<string, DAZMorph> disabled;
+                if (!Disabled.TryGetValue(bank, out disabled))
+                {
+                    disabled = new Dictionary<string, DAZMorph>(StringComparer.Ordinal);
+                    Disabled.Add(bank, disabled);
+                }
+                disabled[dm.uid] = dm;
                 return;
             }
 

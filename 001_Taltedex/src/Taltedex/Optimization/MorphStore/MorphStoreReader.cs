@@ -86,6 +86,8 @@ namespace Taltedex.Optimization.MorphStore
             {
                 Log.Warn($"store unreadable ({e.Message})");
                 _byFolder.Clear();
+                TotalRows = 0;
+                Signature = string.Empty;
                 return false;
             }
 

@@ -83,10 +83,18 @@ namespace Taltedex.Optimization.SceneBrowser
             return vfe != null && vfe.Package != null ? vfe.Package.Creator : LocalCreator;
         }
 
-        // The zone takes the left side of the files view; the view moves right by its width.
+        // The zone takes the left side of the files view; the view moves right by its width,
+        // and the view of the browser it leaves moves back.
         private static void Attach(uFileBrowser.FileBrowser fb)
         {
-            if (_zone != null) Object.Destroy(_zone);
+            if (_zone != null)
+            {
+                Object.Destroy(_zone);
+                var left = _fb.filesScrollRect != null ? (RectTransform)_fb.filesScrollRect.transform : _fb.fileContent;
+                var back = left.offsetMin;
+                back.x -= ZoneWidth;
+                left.offsetMin = back;
+            }
             _fb = fb;
             _zone = null;
             _columns = fb.columnCount;
