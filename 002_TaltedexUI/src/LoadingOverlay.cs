@@ -460,8 +460,9 @@ namespace Taltedex.UI
                 }
                 if (files.Count == 0) return;
                 string chosen = files[Pick.Next(files.Count)];
+                byte[] bytes = File.ReadAllBytes(chosen);
                 Texture2D texture = new Texture2D(2, 2);
-                if (!texture.LoadImage(File.ReadAllBytes(chosen)))
+                if (!texture.LoadImage(bytes))
                 {
                     UnityEngine.Object.Destroy(texture);
                     Plugin.Log.LogWarning("Background not readable: " + chosen);
