@@ -37,6 +37,11 @@ namespace VamHost
             {
                 Type[] types;
                 try { types = Assembly.LoadFrom(dll).GetTypes(); }
+                catch (ReflectionTypeLoadException e)
+                {
+                    BepLog.LogWarning(Path.GetFileName(dll) + ": some types not loaded: " + e.LoaderExceptions[0].Message.Trim());
+                    types = e.Types.Where(t => t != null).ToArray();
+                }
                 catch (Exception) { continue; }
                 foreach (var t in types)
                 {
