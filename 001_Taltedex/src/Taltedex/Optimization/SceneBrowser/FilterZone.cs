@@ -90,7 +90,7 @@ namespace Taltedex.Optimization.SceneBrowser
             if (_zone != null)
             {
                 Object.Destroy(_zone);
-                var left = _fb.filesScrollRect != null ? (RectTransform)_fb.filesScrollRect.transform : _fb.fileContent;
+                var left = FilesView(_fb);
                 var back = left.offsetMin;
                 back.x -= ZoneWidth;
                 left.offsetMin = back;
@@ -101,9 +101,7 @@ namespace Taltedex.Optimization.SceneBrowser
             _needsRebuild = true;
             Selected.Clear();
 
-            var view = fb.filesScrollRect != null
-                ? (RectTransform)fb.filesScrollRect.transform
-                : fb.fileContent;
+            var view = FilesView(fb);
             if (view.parent == null) return;
 
             _zone = new GameObject("taltedex-filter-zone");
@@ -116,6 +114,13 @@ namespace Taltedex.Optimization.SceneBrowser
             var offset = view.offsetMin;
             offset.x += ZoneWidth;
             view.offsetMin = offset;
+        }
+
+        private static RectTransform FilesView(uFileBrowser.FileBrowser fb)
+        {
+            return fb.filesScrollRect != null
+                ? (RectTransform)fb.filesScrollRect.transform
+                : fb.fileContent;
         }
 
         private static void MakeToggle(Transform parent, string creator, string label, int row)
