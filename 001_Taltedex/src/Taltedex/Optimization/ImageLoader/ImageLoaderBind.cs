@@ -298,8 +298,7 @@ namespace Taltedex.Optimization.ImageLoader
         /// </summary>
         private static bool DiskCacheReady(ImageLoaderThreaded.QueuedImage qi)
         {
-            bool state = CacheManager.CachingEnabled;
-            if (!state) return false;
+            if (!CacheManager.CachingEnabled) return false;
 
             // Chemin du fichier en cache ; sans lui, l'image reste au worker natif.
             string cachedPath = (string)M_GetDiskCachePath.Invoke(qi, null);
@@ -309,7 +308,7 @@ namespace Taltedex.Optimization.ImageLoader
             if (image)
             {
                 bool meta = FileManager.FileExists(cachedPath + "meta");
-                if (image && meta) return true;
+                if (meta) return true;
             }
             return false;
         }

@@ -235,7 +235,7 @@ namespace Taltedex.Optimization.ImageLoader
                     }
 
                     // Main Thread : attente bornée, puis Process sans verrou.
-                    if (!System.Threading.Monitor.TryEnter(gate, 1000))
+                    if (!System.Threading.Monitor.TryEnter(gate, DecodePool.MainWaitMs))
                     {
                         System.Threading.Interlocked.Increment(ref DecodePool.SkippedBusy);
                         return true;
