@@ -1,5 +1,5 @@
 // Stand-in for VaM's CustomUnityAssetLoader (an atom's asset bundle loader): the callbacks it runs once
-// its bundle is loaded. Loading bundles is another area's file.
+// its bundle is loaded. Loading bundles is in CustomUnityAssetLoader.Loading.cs.
 using UnityEngine;
 
 public partial class CustomUnityAssetLoader : JSONStorable

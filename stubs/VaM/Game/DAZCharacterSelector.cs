@@ -1,6 +1,6 @@
 // Stand-in for VaM's DAZCharacterSelector (a person's "geometry" storable): the selected character,
 // the clothing and hair items by uid, the morph panels and the registered morph params. Catalog
-// scanning (SyncCustomItems) and the morph side (DAZCharacterSelector.Morphs.cs) are other areas' files.
+// scanning (SyncCustomItems, DAZCharacterSelector.Clothing.cs) and the morph side (DAZCharacterSelector.Morphs.cs) are in their own files.
 using System.Collections.Generic;
 using SimpleJSON;
 using UnityEngine;

@@ -1,6 +1,6 @@
 // Stand-in for VaM's uFileBrowser.FileBrowser (the scene/file browser panel), its FileAndDirInfo entries
-// and FileButton tiles: the browser's state and members; listing, sorting and paging are another
-// area's file.
+// and FileButton tiles: the browser's state and members; listing, sorting and paging are in
+// FileBrowser.Listing.cs.
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -1,5 +1,5 @@
 // Stand-in for VaM's URLAudioClipManager (the scene's sound clips by url) and URLAudioClip (one clip and
-// its load state). Loading the audio is another area's file.
+// its load state). Loading the audio is in URLAudioClipManager.Loading.cs.
 using System.Collections.Generic;
 using UnityEngine;
 
