@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace Taltedex.UI
 {
-    // §15.2 favorites — persisted in taltedex-data as versioned JSON.
+    // Plugin favorites, persisted in taltedex-data as versioned JSON.
     //
     // Stored as package + path rather than as a resolved file path: the slot actually carrying a file moves
     // with every package update (foo.1.var, foo.2.var). Resolution happens on use

@@ -10,7 +10,7 @@ using UnityEngine.UI;
 
 namespace Taltedex.UI
 {
-    // §15.5 — the native Plugins panel (atom inspector, Scene Plugins, Session Plugins) replaced by a
+    // The native Plugins panel (atom inspector, Scene Plugins, Session Plugins) replaced by a
     // library view. MVRPluginManager.InitUI is the single hook-up point. The native scroll view and add
     // button are hidden, not destroyed, and come back on uninstall.
     internal static class PluginPanel
