@@ -54,13 +54,13 @@ namespace Taltedex.Optimization.LazyItems {
             if (sel == null || string.IsNullOrEmpty(uid)) return null;
             try {
                 if (hair) {
-                    Dictionary<string, DAZHairGroup> d = HairById(sel);
+                    Dictionary<string, DAZHairGroup> hairById = HairById(sel);
                     DAZHairGroup h;
-                    return (d != null && d.TryGetValue(uid, out h)) ? (DAZDynamicItem)h : null;
+                    return (hairById != null && hairById.TryGetValue(uid, out h)) ? h : null;
                 }
-                Dictionary<string, DAZClothingItem> d2 = ClothingById(sel);
+                Dictionary<string, DAZClothingItem> clothingById = ClothingById(sel);
                 DAZClothingItem c;
-                return (d2 != null && d2.TryGetValue(uid, out c)) ? (DAZDynamicItem)c : null;
+                return (clothingById != null && clothingById.TryGetValue(uid, out c)) ? c : null;
             } catch (Exception) { return null; }
         }
 
@@ -251,30 +251,30 @@ namespace Taltedex.Optimization.LazyItems {
         private ManualLogSource _log;
 
         public override void BindConfig(ConfigFile config) {
-            ConfigEntry<bool> e0 = config.Bind("LazyItems", "Enabled", true,
+            ConfigEntry<bool> enabled = config.Bind("LazyItems", "Enabled", true,
                 "Enables on-demand materialization of clothing/hair items.");
-            ConfigEntry<bool> e1 = config.Bind("LazyItems", "BindNativeUI", true,
+            ConfigEntry<bool> bindNativeUI = config.Bind("LazyItems", "BindNativeUI", true,
                 "Rebinds VaM's native panel to the index: it shows the full catalog without instantiating " +
                 "the 15,786 objects. This is what avoids having to \"hydrate\" — and thus re-paying 14 to 20 s" +
                 " on each following scene. Disabling it makes the panel incomplete (it will only show " +
                 "the worn pieces).");
-            ConfigEntry<bool> e1b = config.Bind("LazyItems", "DedupCatalog", true,
+            ConfigEntry<bool> dedupCatalog = config.Bind("LazyItems", "DedupCatalog", true,
                 "A single tile per logical item in the clothing/hair panel, even when the same item is bundled " +
                 "in several packages (winner = highest version). A scene referencing a duplicate copy gets the winner — " +
                 "same mechanic as the native internalId fallback. Disable to get the native duplicates back.");
-            ConfigEntry<int> e1c = config.Bind("LazyItems.Panel", "MaxResults", 100,
+            ConfigEntry<int> maxResults = config.Bind("LazyItems.Panel", "MaxResults", 100,
                 "Size of the SLIDING WINDOW: max items laid out in the panel at once (the lever that bounds " +
                 "everything: pages, tab buttons, allocations, materializations). The catalog stays fully " +
                 "navigable via the < / > buttons that slide the window page by page. " +
                 "0 = unlimited (not recommended: lays out the whole catalog).");
-            ConfigEntry<bool> e1d = config.Bind("LazyItems.Panel", "DefaultToActiveOnOpen", true,
+            ConfigEntry<bool> defaultToActiveOnOpen = config.Bind("LazyItems.Panel", "DefaultToActiveOnOpen", true,
                 "On each panel opening, set the native filter ShowType=Active (only shows the worn pieces). " +
                 "Instant opening; uncheck to browse/add.");
-            MaxResults = e1c.Value;
-            DefaultToActiveOnOpen = e1d.Value;
-            BindUI = e1.Value;
-            DedupCatalog = e1b.Value;
-            Enabled = e0.Value;
+            MaxResults = maxResults.Value;
+            DefaultToActiveOnOpen = defaultToActiveOnOpen.Value;
+            BindUI = bindNativeUI.Value;
+            DedupCatalog = dedupCatalog.Value;
+            Enabled = enabled.Value;
         }
 
         public override void Enable(ManualLogSource log, GameObject host) {

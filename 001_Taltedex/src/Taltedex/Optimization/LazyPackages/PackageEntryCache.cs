@@ -27,13 +27,13 @@ namespace Taltedex.Optimization.LazyPackages
 
         public struct CachedDir
         {
-            public string Path;     // internal path, slash '/' (VarDirectoryEntry.Path)
+            public string Path;     // internal path, slash '/' (VarDirectoryEntry.InternalSlashPath)
             public int ParentIndex; // index within Dirs of the parent, -1 = root
         }
 
         public struct CachedFile
         {
-            public string Name;     // VarFileEntry.Path (internal path, name)
+            public string Name;     // VarFileEntry.InternalSlashPath (internal path, name)
             public int DirIndex;    // index within Dirs (-1 = root)
             public long Ticks;      // FileEntry.LastWriteTime
             public long Size;       // FileEntry.Size

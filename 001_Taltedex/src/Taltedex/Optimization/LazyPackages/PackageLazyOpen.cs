@@ -59,7 +59,7 @@ namespace Taltedex.Optimization.LazyPackages
         }
 
         // ------------------------------------------------------------------
-        // Harmony prefix for: VarPackage.Scan(ProgressReport, string)
+        // Harmony prefix for: VarPackage.Scan()
         // Returning false replaces the original execution.
         // ------------------------------------------------------------------
         public static bool ScanPrefix(VarPackage __instance)
@@ -91,7 +91,7 @@ namespace Taltedex.Optimization.LazyPackages
         }
 
         // ------------------------------------------------------------------
-        // Harmony postfix for: VarPackage.Scan(ProgressReport, string)
+        // Harmony postfix for: VarPackage.Scan()
         // Captures the entry list and meta.json into the cache, for use in the
         // NEXT session.
         // ------------------------------------------------------------------
@@ -170,7 +170,7 @@ namespace Taltedex.Optimization.LazyPackages
             PackageEntryCache.CachedDir[] cdirs = cp.Dirs;
             PackageEntryCache.CachedFile[] cfiles = cp.Files;
 
-            // (1) same call the original Scan makes.
+            // Same call the original Scan makes.
             _mSyncEnabled.Invoke(pkg, null);
 
             List<VarDirectoryEntry> allDirs = new List<VarDirectoryEntry>(cdirs.Length);
@@ -208,7 +208,7 @@ namespace Taltedex.Optimization.LazyPackages
                 if (cf.Name == "meta.json") meta = fe;
             }
 
-            // (3) properties via setters
+            // Properties via setters
             _setFileEntries.Invoke(pkg, new object[] { allFiles });
             _setDirEntries.Invoke(pkg, new object[] { allDirs });
             _fDirLookup.SetValue(pkg, dirIndex);
@@ -217,10 +217,10 @@ namespace Taltedex.Optimization.LazyPackages
             _setSize.Invoke(pkg, new object[] { size });
             _setIsSimulated.Invoke(pkg, new object[] { false });
 
-            // (2) metaEntry (direct field)
+            // metaEntry (direct field)
             _fMetaEntry.SetValue(pkg, meta);
 
-            // (4) tail: with a meta entry, SyncJSONCache; without one, the package is invalid.
+            // Tail: with a meta entry, SyncJSONCache; without one, the package is invalid.
             if (meta != null) pkg.SyncJSONCache();
             else _setInvalid.Invoke(pkg, new object[] { true });
         }
