@@ -84,7 +84,7 @@ namespace Taltedex.Optimization.MorphStore
                     morph.jsonFloat.altName = morph.resolvedDisplayName;
                     selector.RegisterFloat(morph.jsonFloat);
 
-                    // Mirror SB's own bookkeeping; on demand registrations
+                    // Mirror the selector's own bookkeeping; on demand registrations
                     // must get the same treatment as first-boot ones.
                     if (RegisteredNamesField.GetValue(selector) is System.Collections.Generic.HashSet<string> registered)
                     {

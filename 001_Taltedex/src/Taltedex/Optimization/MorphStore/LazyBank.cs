@@ -16,7 +16,7 @@ namespace Taltedex.Optimization.MorphStore
             DisplayName
         }
 
-        // --- field access to DAZMorphBank by reflection (same pattern as MVR.FileManagement.ArrayUtils)
+        // --- field access to DAZMorphBank by reflection
         private static readonly AccessTools.FieldRef<DAZMorphBank, List<DAZMorph>> BankMorphs =
             AccessTools.FieldRefAccess<DAZMorphBank, List<DAZMorph>>("_morphs");
         private static readonly AccessTools.FieldRef<DAZMorphBank, List<DAZMorph>> BankUnactivated =
@@ -42,7 +42,7 @@ namespace Taltedex.Optimization.MorphStore
         private static readonly AccessTools.FieldRef<DAZMorphBank, bool> BankDemandDirty =
             AccessTools.FieldRefAccess<DAZMorphBank, bool>("demandActivatedMorphsDirty");
 
-        // N°4 — Reentrancy guards:
+        // Reentrancy guards:
         // a morph may reference another morph (formula), which may be absent —
         // unguarded recursion is a stack overflow.
         private static readonly Dictionary<string, DAZMorph> InProgress =

@@ -91,12 +91,12 @@ namespace Taltedex.Optimization.MorphStore
 
             Type bankType = typeof(DAZMorphBank);
 
-            // N°5 — skip: the original loads the ~49,000 morphs at Awake.
+            // Skip: the original loads the ~49,000 morphs at Awake.
             // We ignore them: they will only be materialized on demand.
             PatchSkip(bankType, "RefreshPackageMorphs");
             PatchSkip(bankType, "RefreshRuntimeMorphs");
 
-            // N°4 — on-demand materialization of missing morphs.
+            // On-demand materialization of missing morphs.
             PatchGetter(bankType, "GetMorph", "GetMorphPostfix");
             PatchGetter(bankType, "GetMorphByUid", "GetMorphByUidPostfix");
             PatchGetter(bankType, "GetMorphByDisplayName", "GetMorphByDisplayNamePostfix");

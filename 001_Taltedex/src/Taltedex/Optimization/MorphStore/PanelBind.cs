@@ -11,9 +11,9 @@ using UnityEngine.UI;
 namespace Taltedex.Optimization.MorphStore
 {
     /// <summary>
-    /// Browse/filter/loading through the manifest without loading morphs.
+    /// Browse/filter/loading through the store without loading morphs.
     /// Binds the stock GenerateDAZMorphsControlUI pane (category list, search, fav/active
-    /// filters, secondary filters, counters, browse-window pager) to the .mstore headers,
+    /// filters, secondary filters, counters, browse-window pager) to the morphstore.bin headers,
     /// so "All" is cheap header rows instead of the whole corpus and a morph's value only
     /// arrives on first use through demand-load.
     ///
@@ -21,7 +21,7 @@ namespace Taltedex.Optimization.MorphStore
     /// false; any failure logs a warning and falls through to the unmodified pane code.
     /// Per-panel state lives on a static side-table.
     ///
-    /// Source = mstore headers of the pane's three banks (dedup by uid) UNION
+    /// Source = morphstore.bin headers of the pane's three banks (dedup by uid) UNION
     /// the live bank morphs.
     /// </summary>
     internal static class PanelBind
@@ -113,7 +113,7 @@ namespace Taltedex.Optimization.MorphStore
             public DAZMorphBank Bank;
         }
 
-        // One searched bank: its own mstore bucket (null = live morphs only) + the bank for
+        // One searched bank: its own morphstore.bin bucket (null = live morphs only) + the bank for
         // the live-member pass.
         private struct Src
         {
@@ -272,7 +272,7 @@ namespace Taltedex.Optimization.MorphStore
             bool onlyFav = OnlyFavorites(ui);
             bool onlyLatest = OnlyLatest(ui);
             string lc = LowerFilter(ui);
-            int tote = GetEnum(ShowTypeF, ui);
+            int showType = GetEnum(ShowTypeF, ui);
             int secondary = GetEnum(SecondaryShowTypeF, ui);
             var favSet = onlyFav ? EnsureFavSet(ui, b) : null;
             var srcs = Sources(ui);
@@ -293,8 +293,8 @@ namespace Taltedex.Optimization.MorphStore
                         if (onlyFav && (favSet == null || r.DisplayName == null || !favSet.Contains(r.DisplayName))) continue;
                         if (onlyLatest && !r.IsLatest) continue;
                         if (lc != null && lc.Length > 0 && !RowMatchesFilter(r, lc)) continue;
-                        if (tote == 1 && r.IsPoseControl) continue;
-                        if (tote == 2 && !r.IsPoseControl) continue;
+                        if (showType == 1 && r.IsPoseControl) continue;
+                        if (showType == 2 && !r.IsPoseControl) continue;
                         all.Add(new Entry { Row = r, Bank = src.Bank });
                         if (!string.IsNullOrEmpty(r.Uid)) liveUids.Add(r.Uid);
                     }
@@ -315,8 +315,8 @@ namespace Taltedex.Optimization.MorphStore
                     if (onlyFav && !m.favorite) continue;
                     if (onlyLatest && !m.isLatestVersion && !m.active) continue;
                     if (lc != null && lc.Length > 0 && (m.lowerCaseResolvedDisplayName == null || !m.lowerCaseResolvedDisplayName.Contains(lc))) continue;
-                    if (tote == 1 && m.isPoseControl) continue;
-                    if (tote == 2 && !m.isPoseControl) continue;
+                    if (showType == 1 && m.isPoseControl) continue;
+                    if (showType == 2 && !m.isPoseControl) continue;
                     all.Add(new Entry { Live = m, Bank = src.Bank });
                     if (!onlyActive && m.uid != null) liveUids.Add(m.uid);
                 }
@@ -328,7 +328,7 @@ namespace Taltedex.Optimization.MorphStore
 
             // Window reset happens on filter change, not per generic refresh: a reset on every
             // SetCategoryFromString would snap the window back to page 1.
-            string sig = FilterSig(category, lc, onlyActive, onlyFav, onlyLatest, tote, secondary);
+            string sig = FilterSig(category, lc, onlyActive, onlyFav, onlyLatest, showType, secondary);
             if (b.FilterSig != sig)
             {
                 b.FirstPage = 0;
@@ -463,8 +463,8 @@ namespace Taltedex.Optimization.MorphStore
                         if (m != null) m.morphValue = toDefault ? m.startValue : 0f;
                 if (DelayedRefresh != null)
                 {
-                    var rutine = DelayedRefresh.Invoke(ui, null) as IEnumerator;
-                    if (rutine != null) ui.StartCoroutine(rutine);
+                    var routine = DelayedRefresh.Invoke(ui, null) as IEnumerator;
+                    if (routine != null) ui.StartCoroutine(routine);
                 }
                 return false;
             }
