@@ -15,7 +15,7 @@ namespace Taltedex.Optimization.SceneBrowser
 
         private static readonly MethodInfo M_ClearSearch =
             AccessTools.Method(T, "ClearSearch");
-        private static readonly MethodInfo M_UpdateCache =
+        private static readonly MethodInfo M_UpdateCacheThreadSafe =
             AccessTools.Method(T, "UpdateFileListCacheThreadSafe");
         private static readonly MethodInfo M_SyncSort =
             AccessTools.Method(T, "SyncSort");
@@ -65,7 +65,7 @@ namespace Taltedex.Optimization.SceneBrowser
         internal static int Rebuilds;
 
         internal static bool Ready =>
-            M_ClearSearch != null && M_UpdateCache != null && M_SyncSort != null &&
+            M_ClearSearch != null && M_UpdateCacheThreadSafe != null && M_SyncSort != null &&
             M_HideButton != null && M_SyncImg != null && M_CreateButton != null &&
             F_cacheDirty != null && F_currentPath != null && F_useFlatten != null &&
             F_inclRegDirs != null && F_pkgFilter != null && F_lastDir != null &&
@@ -77,7 +77,7 @@ namespace Taltedex.Optimization.SceneBrowser
             F_onlyFav != null && F_onlyTpl != null && F_searchLower != null &&
             F_page != null && F_limitX != null && F_totalPages != null;
 
-        /// <summary>UpdateFileListCacheThreadSafe prefix — replaces the vanilla Thread body.</summary>
+        /// <summary>UpdateFileListCache prefix — replaces the vanilla body, without its Thread.</summary>
         internal static bool UpdateFileListPrefix(uFileBrowser.FileBrowser __instance)
         {
             var fb = __instance;
@@ -88,18 +88,18 @@ namespace Taltedex.Optimization.SceneBrowser
                 string lastDir = (string)F_lastDir.GetValue(fb);
                 bool curFlatten = (bool)F_useFlatten.GetValue(fb);
                 bool lastFlatten = (bool)F_lastFlatten.GetValue(fb);
-                string curFormat = (string)fb.fileFormat;
+                string curFormat = fb.fileFormat;
                 string lastFormat = (string)F_lastFormat.GetValue(fb);
-                string curRemove = (string)fb.fileRemovePrefix;
+                string curRemove = fb.fileRemovePrefix;
                 string lastRemove = (string)F_lastRemovePrefix.GetValue(fb);
                 System.DateTime lastTime = (System.DateTime)F_lastTime.GetValue(fb);
                 string lastPkg = (string)F_lastPkgFilter.GetValue(fb);
                 string curPkg = (string)F_pkgFilter.GetValue(fb);
                 bool inclReg = (bool)F_inclRegDirs.GetValue(fb);
                 bool lastInclReg = (bool)F_lastInclReg.GetValue(fb);
-                bool showDirs = (bool)fb.showDirs;
+                bool showDirs = fb.showDirs;
                 bool lastShowDirs = (bool)F_lastShowDirs.GetValue(fb);
-                bool onlyTpl = (bool)fb.forceOnlyShowTemplates;
+                bool onlyTpl = fb.forceOnlyShowTemplates;
                 bool lastOnlyTpl = (bool)F_lastOnlyTpl.GetValue(fb);
 
                 if (curPath != lastDir) dirty = true;
@@ -141,13 +141,13 @@ namespace Taltedex.Optimization.SceneBrowser
 
                 F_threadExc.SetValue(fb, false);
 
-                M_UpdateCache.Invoke(fb, null);
+                M_UpdateCacheThreadSafe.Invoke(fb, null);
 
                 if ((bool)F_threadExc.GetValue(fb) && fb.statusField != null)
                     fb.statusField.text = (string)F_threadExcMsg.GetValue(fb);
 
                 if (fb.dirOption != null)
-                    fb.dirOption.gameObject.SetActive((bool)fb.showDirs);
+                    fb.dirOption.gameObject.SetActive(fb.showDirs);
 
                 fb.ClearImageQueue();
 
@@ -185,9 +185,8 @@ namespace Taltedex.Optimization.SceneBrowser
             {
                 foreach (var btn in displayed)
                 {
-                    var comp = (Component)btn;
-                    comp.gameObject.SetActive(false);
-                    comp.transform.SetParent(null, false);
+                    btn.gameObject.SetActive(false);
+                    btn.transform.SetParent(null, false);
                 }
                 displayed.Clear();
             }
@@ -215,12 +214,12 @@ namespace Taltedex.Optimization.SceneBrowser
                     btn = CreateButtonFor(fb, fd);
                     fd.button = btn;
                     if (btn == null) continue;
-                    ((Component)btn).transform.SetParent(fb.fileContent, false);
+                    btn.transform.SetParent(fb.fileContent, false);
                 }
 
                 if (managed)
                 {
-                    ((Component)btn).gameObject.SetActive(true);
+                    btn.gameObject.SetActive(true);
                     var rt = btn.rectTransform;
                     if (rt != null)
                     {
@@ -233,8 +232,8 @@ namespace Taltedex.Optimization.SceneBrowser
                 }
                 else
                 {
-                    ((Component)btn).gameObject.SetActive(true);
-                    ((Component)btn).transform.SetParent(fb.fileContent, false);
+                    btn.gameObject.SetActive(true);
+                    btn.transform.SetParent(fb.fileContent, false);
                 }
                 displayed.Add(btn);
                 M_SyncImg.Invoke(fb, new object[] { btn });
