@@ -205,12 +205,12 @@ namespace Taltedex.UI
             return resolved;
         }
 
-        void HandleToggleKey(bool autoActive)
+        void HandleToggleKey(bool currentActive)
         {
             if (IsTextInputFocused()) return;
             if (!Input.GetKeyDown(_toggleKey != null ? _toggleKey.Value.MainKey : KeyCode.Q)) return;
             bool overlayVisible = _overlay != null && _overlay.IsVisible;
-            if (autoActive)
+            if (currentActive)
             {
                 bool hideCurrent = Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift);
                 if (hideCurrent)

@@ -10,8 +10,8 @@ using UnityEngine;
 
 namespace Taltedex.UI
 {
-    // Read-only environment telemetry shared by the debug HUD and the manual
-    // report. Everything here only observes state: it never writes game files.
+    // Read-only environment telemetry shown by the overlay's control panel.
+    // Everything here only observes state: it never writes game files.
     internal static class TaltedexEnvironment
     {
         private static readonly Type FileManagerType = typeof(FileManager);
@@ -57,7 +57,7 @@ namespace Taltedex.UI
             public string CacheDirectory = string.Empty;
         }
 
-        // Cheap live values, refreshed every time the HUD or report capture.
+        // Cheap live values, refreshed every time the control panel captures.
         internal static Snapshot Capture()
         {
             Snapshot snapshot = new Snapshot();
@@ -173,7 +173,7 @@ namespace Taltedex.UI
             }
             catch
             {
-                // Reading a half-built atom list is never fatal to the HUD.
+                // Reading a half-built atom list is never fatal to the control panel.
             }
         }
 
